@@ -34,7 +34,11 @@ internal sealed class BlankPageDetector
         // Redrawing onto a white 24bpp canvas gives one fixed 3-byte BGR layout whatever the
         // source format, and transparent areas count as white rather than black.
         using var normalizedBitmap = new Bitmap(sourceImage.Width, sourceImage.Height, PixelFormat.Format24bppRgb);
-        normalizedBitmap.SetResolution(sourceImage.HorizontalResolution, sourceImage.VerticalResolution);
+        // Mono's libgdiplus reads 0 dpi from files that carry no resolution, and 0 is rejected.
+        if (sourceImage.HorizontalResolution > 0 && sourceImage.VerticalResolution > 0)
+        {
+            normalizedBitmap.SetResolution(sourceImage.HorizontalResolution, sourceImage.VerticalResolution);
+        }
         using (var graphics = Graphics.FromImage(normalizedBitmap))
         {
             graphics.Clear(Color.White);
@@ -169,7 +173,7 @@ internal sealed class BlankPageDetector
             FilePath = filePath,
             Enabled = true,
             BlankDetected = blankDetected,
-            Action = blankDetected ? BlankPageAction.Delete : BlankPageAction.Upload,
+            Action = blankDetected ? BlankPageAction.SKIPPED_UPLOAD : BlankPageAction.UPLOAD,
             TotalPixels = metrics.TotalPixels,
             WhitePixels = metrics.WhitePixels,
             InkPixels = metrics.InkPixels,

@@ -41,7 +41,7 @@ internal sealed class RawDibFrameTestWorker
     {
         var workerStopwatch = System.Diagnostics.Stopwatch.StartNew();
         performanceTrace?.Mark("RawDibFrameTestWorker", "test_worker.start",
-            pageNo: summary.CallbackPageCount,
+            callbackPageCount: summary.CallbackPageCount,
             queue: queue,
             detail: $"OutputDirectory='{summary.OutputDirectory}'");
         _logger.Info(
@@ -50,7 +50,7 @@ internal sealed class RawDibFrameTestWorker
         try
         {
             performanceTrace?.Mark("RawDibFrameTestWorker", "test_worker.drain.start",
-                pageNo: summary.CallbackPageCount,
+                callbackPageCount: summary.CallbackPageCount,
                 queue: queue);
             _logger.Info(
                 "RawDibFrameTestWorker",
@@ -64,7 +64,7 @@ internal sealed class RawDibFrameTestWorker
             performanceTrace?.Mark(
                 "RawDibFrameTestWorker",
                 "test_worker.drain.end",
-                pageNo: summary.CallbackPageCount,
+                callbackPageCount: summary.CallbackPageCount,
                 queue: queue,
                 detail:
                     $"GeneratedFiles={summary.GeneratedFileCount}, BlankPages={summary.BlankPageCount}, WorkerElapsedMs={workerStopwatch.ElapsedMilliseconds}");
@@ -77,7 +77,7 @@ internal sealed class RawDibFrameTestWorker
             performanceTrace?.Mark(
                 "RawDibFrameTestWorker",
                 "test_worker.drain.cancelled",
-                pageNo: summary.CallbackPageCount,
+                callbackPageCount: summary.CallbackPageCount,
                 queue: queue,
                 detail: $"GeneratedFiles={summary.GeneratedFileCount}, BlankPages={summary.BlankPageCount}");
             _logger.Warn(
@@ -110,7 +110,7 @@ internal sealed class RawDibFrameTestWorker
         performanceTrace?.Mark(
             "RawDibFrameTestWorker",
             "test_worker.frame.process.start",
-            pageNo: frame.PageNo,
+            callbackPageCount: frame.PageNo,
             queue: queue,
             detail: $"PageNo={frame.PageNo}, RequestedFileFormat={requestedFileFormat}, OutputFilePath='{testFilePath}'");
         _logger.Info(
@@ -121,7 +121,7 @@ internal sealed class RawDibFrameTestWorker
         performanceTrace?.Mark(
             "RawDibFrameTestWorker",
             "dib.convert.start",
-            pageNo: frame.PageNo,
+            callbackPageCount: frame.PageNo,
             queue: queue,
             detail: $"PageNo={frame.PageNo}, SourceBytes={frame.DibBytes.Length}, OutputFilePath='{testFilePath}'");
         _logger.Info(
@@ -139,7 +139,7 @@ internal sealed class RawDibFrameTestWorker
         performanceTrace?.Mark(
             "RawDibFrameTestWorker",
             "dib.convert.end",
-            pageNo: frame.PageNo,
+            callbackPageCount: frame.PageNo,
             queue: queue,
             detail:
                 $"PageNo={frame.PageNo}, FilePath='{writeResult.FilePath}', DibConvertElapsedMs={dibConvertStopwatch.ElapsedMilliseconds}");
@@ -151,7 +151,7 @@ internal sealed class RawDibFrameTestWorker
         performanceTrace?.Mark(
             "RawDibFrameTestWorker",
             "blank_detection.start",
-            pageNo: frame.PageNo,
+            callbackPageCount: frame.PageNo,
             queue: queue,
             detail: $"PageNo={frame.PageNo}, FilePath='{writeResult.FilePath}'");
         _logger.Info(
@@ -164,7 +164,7 @@ internal sealed class RawDibFrameTestWorker
         performanceTrace?.Mark(
             "RawDibFrameTestWorker",
             "blank_detection.end",
-            pageNo: frame.PageNo,
+            callbackPageCount: frame.PageNo,
             queue: queue,
             detail:
                 $"PageNo={frame.PageNo}, BlankDetected={blankDetection.BlankDetected}, DecisionRegion={blankDetection.DecisionRegion}, DecisionReason={blankDetection.DecisionReason}, CroppedWhiteRatio={blankDetection.CroppedWhiteRatio:0.000000}, CroppedInkRatio={blankDetection.CroppedInkRatio:0.000000}, FullWhiteRatio={blankDetection.FullWhiteRatio:0.000000}, FullInkRatio={blankDetection.FullInkRatio:0.000000}, EffectiveInkRatio={blankDetection.EffectiveInkRatio:0.000000}, CroppedActiveTiles={blankDetection.CroppedActiveTileCount}, BlankDetectionElapsedMs={blankDetectionStopwatch.ElapsedMilliseconds}");
@@ -196,7 +196,7 @@ internal sealed class RawDibFrameTestWorker
         performanceTrace?.Mark(
             "RawDibFrameTestWorker",
             "test_worker.page.generated",
-            pageNo: summary.CallbackPageCount,
+            callbackPageCount: summary.CallbackPageCount,
             queue: queue,
             detail:
                 $"PageNo={frame.PageNo}, FilePath='{writeResult.FilePath}', BlankDetected={blankDetection.BlankDetected}, FrameProcessingElapsedMs={frameProcessingStopwatch.ElapsedMilliseconds}, Action=SCAN_TEST_SAVE");

@@ -50,27 +50,23 @@ internal sealed class RawDibFrameUploadWorker
         ScanPerformanceTrace? performanceTrace,
         CancellationToken cancellationToken)
     {
-        // The frame ids are fixed at zero for worker-level marks. The frame index shows how many
+        // The page count shows how many
         // pages the summary had already counted when this worker started.
         performanceTrace?.Mark(
-            producerLane: "RawDibFrameUploadWorker",
-            name: "upload_worker.start",
-            frameLocalId: 0,
-            frameSequence: 0,
-            frameIndex: summary.ProcessedPageCount,
+            category: "RawDibFrameUploadWorker",
+            operation: "upload_worker.start",
+            callbackPageCount: summary.ProcessedPageCount,
             queue: queue,
-            details: $"JobId={scanRequest.JobId}, UploadConcurrency=1");
+            detail: $"JobId={scanRequest.JobId}, UploadConcurrency=1");
 
         _logger.Info("RawDibFrameUploadWorker", $"Raw DIB upload worker started. JobId={scanRequest.JobId}, UploadConcurrency=1.");
 
         try
         {
             performanceTrace?.Mark(
-                producerLane: "RawDibFrameUploadWorker",
-                name: "upload_worker.drain.start",
-                frameLocalId: 0,
-                frameSequence: 0,
-                frameIndex: summary.ProcessedPageCount,
+                category: "RawDibFrameUploadWorker",
+                operation: "upload_worker.drain.start",
+                callbackPageCount: summary.ProcessedPageCount,
                 queue: queue);
 
             // Frames are awaited one after another, matching the logged UploadConcurrency=1. Page
@@ -82,13 +78,11 @@ internal sealed class RawDibFrameUploadWorker
             }
 
             performanceTrace?.Mark(
-                producerLane: "RawDibFrameUploadWorker",
-                name: "upload_worker.drain.end",
-                frameLocalId: 0,
-                frameSequence: 0,
-                frameIndex: summary.ProcessedPageCount,
+                category: "RawDibFrameUploadWorker",
+                operation: "upload_worker.drain.end",
+                callbackPageCount: summary.ProcessedPageCount,
                 queue: queue,
-                details: $"UploadedPages={summary.UploadedPageCount}, SkippedBlankPages={summary.SkippedBlankPageCount}, PendingOrFailedPages={summary.PendingOrFailedPageCount}, " +
+                detail: $"UploadedPages={summary.UploadedPageCount}, SkippedBlankPages={summary.SkippedBlankPageCount}, PendingOrFailedPages={summary.PendingOrFailedPageCount}, " +
                          $"ImageProcessingFailedPages={summary.ImageProcessingFailedPageCount}, AuthFailed={summary.AuthFailed}, " +
                          $"AuthBlockedPages={summary.AuthBlockedPageCount}");
 
@@ -97,13 +91,11 @@ internal sealed class RawDibFrameUploadWorker
         catch (OperationCanceledException)
         {
             performanceTrace?.Mark(
-                producerLane: "RawDibFrameUploadWorker",
-                name: "upload_worker.drain.cancelled",
-                frameLocalId: 0,
-                frameSequence: 0,
-                frameIndex: summary.ProcessedPageCount,
+                category: "RawDibFrameUploadWorker",
+                operation: "upload_worker.drain.cancelled",
+                callbackPageCount: summary.ProcessedPageCount,
                 queue: queue,
-                details: $"UploadedPages={summary.UploadedPageCount}, SkippedBlankPages={summary.SkippedBlankPageCount}, PendingOrFailedPages={summary.PendingOrFailedPageCount}");
+                detail: $"UploadedPages={summary.UploadedPageCount}, SkippedBlankPages={summary.SkippedBlankPageCount}, PendingOrFailedPages={summary.PendingOrFailedPageCount}");
 
             _logger.Warn("RawDibFrameUploadWorker", $"Raw DIB upload worker cancelled. JobId={scanRequest.JobId}, ProcessedPages={summary.ProcessedPageCount}, UploadedPages={summary.UploadedPageCount}, SkippedBlankPages={summary.SkippedBlankPageCount}, PendingOrFailedPages={summary.PendingOrFailedPageCount}, ImageProcessingFailedPages={summary.ImageProcessingFailedPageCount}.");
         }
@@ -117,13 +109,11 @@ internal sealed class RawDibFrameUploadWorker
             summary.LastErrorMessage = ex.Message;
 
             performanceTrace?.Mark(
-                producerLane: "RawDibFrameUploadWorker",
-                name: "upload_worker.failed",
-                frameLocalId: 0,
-                frameSequence: 0,
-                frameIndex: summary.ProcessedPageCount,
+                category: "RawDibFrameUploadWorker",
+                operation: "upload_worker.failed",
+                callbackPageCount: summary.ProcessedPageCount,
                 queue: queue,
-                details: $"Error={ex.Message}");
+                detail: $"Error={ex.Message}");
 
             _logger.Error("RawDibFrameUploadWorker", $"Raw DIB upload worker failed. JobId={scanRequest.JobId}.", ex);
         }
@@ -160,25 +150,21 @@ internal sealed class RawDibFrameUploadWorker
             string filePath = _scannedFileStore.CreateWorkingFilePath(frame.JobId, imageExtension);
 
             performanceTrace?.Mark(
-                producerLane: "RawDibFrameUploadWorker",
-                name: "upload_worker.frame.process.start",
-                frameLocalId: 0,
-                frameSequence: 0,
-                frameIndex: frame.PageNo,
+                category: "RawDibFrameUploadWorker",
+                operation: "upload_worker.frame.process.start",
+                callbackPageCount: frame.PageNo,
                 queue: queue,
-                details: $"PageNo={frame.PageNo}, PageSequence={frame.PageSequence}, LocalDocumentId={localDocumentId}, OutputFilePath='{filePath}'");
+                detail: $"PageNo={frame.PageNo}, PageSequence={frame.PageSequence}, LocalDocumentId={localDocumentId}, OutputFilePath='{filePath}'");
 
             _logger.Info("RawDibFrameUploadWorker", $"Processing raw DIB frame. ScanSessionId={frame.ScanSessionId}, JobId={frame.JobId}, PageNo={frame.PageNo}, PageSequence={frame.PageSequence}, LocalDocumentId={localDocumentId}, OutputFilePath='{filePath}'.");
 
             Stopwatch dibConvertStopwatch = Stopwatch.StartNew();
             performanceTrace?.Mark(
-                producerLane: "RawDibFrameUploadWorker",
-                name: "dib.convert.start",
-                frameLocalId: 0,
-                frameSequence: 0,
-                frameIndex: frame.PageNo,
+                category: "RawDibFrameUploadWorker",
+                operation: "dib.convert.start",
+                callbackPageCount: frame.PageNo,
                 queue: queue,
-                details: $"PageNo={frame.PageNo}, SourceBytes={frame.DibBytes.Length}, OutputFilePath='{filePath}'");
+                detail: $"PageNo={frame.PageNo}, SourceBytes={frame.DibBytes.Length}, OutputFilePath='{filePath}'");
             _logger.Info("RawDibFrameUploadWorker", $"DIB convert start. ScanSessionId={frame.ScanSessionId}, JobId={frame.JobId}, PageNo={frame.PageNo}, SourceBytes={frame.DibBytes.Length}, OutputFilePath='{filePath}'.");
 
             DibImageWriteResult imageResult = _imageFileWriter.WritePageImage(
@@ -190,24 +176,20 @@ internal sealed class RawDibFrameUploadWorker
 
             dibConvertStopwatch.Stop();
             performanceTrace?.Mark(
-                producerLane: "RawDibFrameUploadWorker",
-                name: "dib.convert.end",
-                frameLocalId: 0,
-                frameSequence: 0,
-                frameIndex: frame.PageNo,
+                category: "RawDibFrameUploadWorker",
+                operation: "dib.convert.end",
+                callbackPageCount: frame.PageNo,
                 queue: queue,
-                details: $"PageNo={frame.PageNo}, FilePath='{imageResult.FilePath}', DibConvertElapsedMs={dibConvertStopwatch.ElapsedMilliseconds}");
+                detail: $"PageNo={frame.PageNo}, FilePath='{imageResult.FilePath}', DibConvertElapsedMs={dibConvertStopwatch.ElapsedMilliseconds}");
             _logger.Info("RawDibFrameUploadWorker", $"DIB convert end. ScanSessionId={frame.ScanSessionId}, JobId={frame.JobId}, PageNo={frame.PageNo}, FilePath='{imageResult.FilePath}', DibConvertElapsedMs={dibConvertStopwatch.ElapsedMilliseconds}.");
 
             Stopwatch blankDetectionStopwatch = Stopwatch.StartNew();
             performanceTrace?.Mark(
-                producerLane: "RawDibFrameUploadWorker",
-                name: "blank_detection.start",
-                frameLocalId: 0,
-                frameSequence: 0,
-                frameIndex: frame.PageNo,
+                category: "RawDibFrameUploadWorker",
+                operation: "blank_detection.start",
+                callbackPageCount: frame.PageNo,
                 queue: queue,
-                details: $"PageNo={frame.PageNo}, FilePath='{imageResult.FilePath}'");
+                detail: $"PageNo={frame.PageNo}, FilePath='{imageResult.FilePath}'");
             _logger.Info("RawDibFrameUploadWorker", $"Blank page detection start. ScanSessionId={frame.ScanSessionId}, JobId={frame.JobId}, PageNo={frame.PageNo}, FilePath='{imageResult.FilePath}'.");
 
             // Detection runs on the image file already written to disk, not on the raw DIB bytes.
@@ -216,13 +198,11 @@ internal sealed class RawDibFrameUploadWorker
 
             blankDetectionStopwatch.Stop();
             performanceTrace?.Mark(
-                producerLane: "RawDibFrameUploadWorker",
-                name: "blank_detection.end",
-                frameLocalId: 0,
-                frameSequence: 0,
-                frameIndex: frame.PageNo,
+                category: "RawDibFrameUploadWorker",
+                operation: "blank_detection.end",
+                callbackPageCount: frame.PageNo,
                 queue: queue,
-                details: $"PageNo={frame.PageNo}, BlankDetected={blankDetection.BlankDetected}, DecisionRegion={blankDetection.DecisionRegion}, DecisionReason={blankDetection.DecisionReason}, CroppedWhiteRatio={blankDetection.CroppedWhiteRatio:0.000000}, CroppedInkRatio={blankDetection.CroppedInkRatio:0.000000}, FullWhiteRatio={blankDetection.FullWhiteRatio:0.000000}, FullInkRatio={blankDetection.FullInkRatio:0.000000}, EffectiveInkRatio={blankDetection.EffectiveInkRatio:0.000000}, CroppedActiveTiles={blankDetection.CroppedActiveTileCount}, BlankDetectionElapsedMs={blankDetectionStopwatch.ElapsedMilliseconds}, Action={blankDetection.Action}");
+                detail: $"PageNo={frame.PageNo}, BlankDetected={blankDetection.BlankDetected}, DecisionRegion={blankDetection.DecisionRegion}, DecisionReason={blankDetection.DecisionReason}, CroppedWhiteRatio={blankDetection.CroppedWhiteRatio:0.000000}, CroppedInkRatio={blankDetection.CroppedInkRatio:0.000000}, FullWhiteRatio={blankDetection.FullWhiteRatio:0.000000}, FullInkRatio={blankDetection.FullInkRatio:0.000000}, EffectiveInkRatio={blankDetection.EffectiveInkRatio:0.000000}, CroppedActiveTiles={blankDetection.CroppedActiveTileCount}, BlankDetectionElapsedMs={blankDetectionStopwatch.ElapsedMilliseconds}, Action={blankDetection.Action}");
             _logger.Info("RawDibFrameUploadWorker", $"Blank page detection completed. ScanSessionId={frame.ScanSessionId}, JobId={frame.JobId}, PageNo={frame.PageNo}, FilePath='{imageResult.FilePath}', OriginalImageWidth={blankDetection.OriginalImageWidth}, OriginalImageHeight={blankDetection.OriginalImageHeight}, CropLeft={blankDetection.CropLeft}, CropTop={blankDetection.CropTop}, CropRight={blankDetection.CropRight}, CropBottom={blankDetection.CropBottom}, CroppedWidth={blankDetection.CroppedWidth}, CroppedHeight={blankDetection.CroppedHeight}, FileSizeBytes={blankDetection.FileSizeBytes}, BlankDetected={blankDetection.BlankDetected}, DecisionRegion={blankDetection.DecisionRegion}, DecisionReason={blankDetection.DecisionReason}, FullWhiteRatio={blankDetection.FullWhiteRatio:0.000000}, FullInkRatio={blankDetection.FullInkRatio:0.000000}, CroppedWhiteRatio={blankDetection.CroppedWhiteRatio:0.000000}, CroppedInkRatio={blankDetection.CroppedInkRatio:0.000000}, EffectiveInkRatio={blankDetection.EffectiveInkRatio:0.000000}, InkPixels={blankDetection.InkPixels}, EffectiveInkPixels={blankDetection.EffectiveInkPixels}, MinWhiteRatioThreshold={blankDetection.MinWhiteRatioThreshold:0.000000}, MaxInkRatioThreshold={blankDetection.MaxInkRatioThreshold:0.000000}, MaxInkPixelsThreshold={blankDetection.MaxInkPixelsThreshold}, BackgroundNoiseMinWhiteRatioThreshold={blankDetection.BackgroundNoiseMinWhiteRatioThreshold:0.000000}, MaxEffectiveInkRatioThreshold={blankDetection.MaxEffectiveInkRatioThreshold:0.000000}, MaxEffectiveInkPixelsThreshold={blankDetection.MaxEffectiveInkPixelsThreshold}, FullActiveTiles={blankDetection.FullActiveTileCount}, CroppedActiveTiles={blankDetection.CroppedActiveTileCount}, MaxActiveTilesThreshold={blankDetection.MaxActiveTilesThreshold}, MaxTileInkPixels={blankDetection.MaxTileInkPixels}, MaxInkPixelsPerTileThreshold={blankDetection.MaxInkPixelsPerTileThreshold}, EdgeCropRatio={blankDetection.EdgeCropRatio:0.000000}, WhiteRgbThreshold={blankDetection.WhiteRgbThreshold}, InkRgbThreshold={blankDetection.InkRgbThreshold}, BlankDetectionElapsedMs={blankDetectionStopwatch.ElapsedMilliseconds}, Action={blankDetection.Action}.");
 
             if (blankDetection.BlankDetected)
@@ -237,13 +217,11 @@ internal sealed class RawDibFrameUploadWorker
                 summary.SkippedBlankPageCount++;
 
                 performanceTrace?.Mark(
-                    producerLane: "RawDibFrameUploadWorker",
-                    name: "upload_worker.blank_page.skipped",
-                    frameLocalId: 0,
-                    frameSequence: 0,
-                    frameIndex: summary.ProcessedPageCount,
+                    category: "RawDibFrameUploadWorker",
+                    operation: "upload_worker.blank_page.skipped",
+                    callbackPageCount: summary.ProcessedPageCount,
                     queue: queue,
-                    details: $"PageNo={frame.PageNo}, FilePath='{skippedPath}', FrameProcessingElapsedMs={frameProcessingStopwatch.ElapsedMilliseconds}, Action=SKIPPED_UPLOAD");
+                    detail: $"PageNo={frame.PageNo}, FilePath='{skippedPath}', FrameProcessingElapsedMs={frameProcessingStopwatch.ElapsedMilliseconds}, Action=SKIPPED_UPLOAD");
 
                 _logger.Info("RawDibFrameUploadWorker", $"Blank page skipped before upload. ScanSessionId={frame.ScanSessionId}, JobId={frame.JobId}, PageNo={frame.PageNo}, FilePath='{skippedPath}', BlankDetected=True, DecisionRegion={blankDetection.DecisionRegion}, DecisionReason={blankDetection.DecisionReason}, CroppedWhiteRatio={blankDetection.CroppedWhiteRatio:0.000000}, CroppedInkRatio={blankDetection.CroppedInkRatio:0.000000}, FullWhiteRatio={blankDetection.FullWhiteRatio:0.000000}, FullInkRatio={blankDetection.FullInkRatio:0.000000}, EffectiveInkRatio={blankDetection.EffectiveInkRatio:0.000000}, Threshold={blankDetection.MaxInkRatioThreshold:0.000000}, FrameProcessingElapsedMs={frameProcessingStopwatch.ElapsedMilliseconds}, Action=SKIPPED_UPLOAD.");
 
@@ -317,13 +295,11 @@ internal sealed class RawDibFrameUploadWorker
                 summary.LastOutcome = uploadResult.Value;
 
                 performanceTrace?.Mark(
-                    producerLane: "RawDibFrameUploadWorker",
-                    name: "upload_worker.page.upload.completed",
-                    frameLocalId: 0,
-                    frameSequence: 0,
-                    frameIndex: summary.ProcessedPageCount,
+                    category: "RawDibFrameUploadWorker",
+                    operation: "upload_worker.page.upload.completed",
+                    callbackPageCount: summary.ProcessedPageCount,
                     queue: queue,
-                    details: $"PageNo={frame.PageNo}, LocalDocumentId={localDocumentId}, FrameProcessingElapsedMs={frameProcessingStopwatch.ElapsedMilliseconds}");
+                    detail: $"PageNo={frame.PageNo}, LocalDocumentId={localDocumentId}, FrameProcessingElapsedMs={frameProcessingStopwatch.ElapsedMilliseconds}");
 
                 _logger.Info("RawDibFrameUploadWorker", $"Page upload completed. ScanSessionId={frame.ScanSessionId}, JobId={frame.JobId}, PageNo={frame.PageNo}, LocalDocumentId={localDocumentId}, FrameProcessingElapsedMs={frameProcessingStopwatch.ElapsedMilliseconds}.");
             }
@@ -350,13 +326,11 @@ internal sealed class RawDibFrameUploadWorker
                 }
 
                 performanceTrace?.Mark(
-                    producerLane: "RawDibFrameUploadWorker",
-                    name: "upload_worker.page.upload.pending_or_failed",
-                    frameLocalId: 0,
-                    frameSequence: 0,
-                    frameIndex: summary.ProcessedPageCount,
+                    category: "RawDibFrameUploadWorker",
+                    operation: "upload_worker.page.upload.pending_or_failed",
+                    callbackPageCount: summary.ProcessedPageCount,
                     queue: queue,
-                    details: $"PageNo={frame.PageNo}, LocalDocumentId={localDocumentId}, ErrorCode={uploadResult.ErrorCode ?? "none"}");
+                    detail: $"PageNo={frame.PageNo}, LocalDocumentId={localDocumentId}, ErrorCode={uploadResult.ErrorCode ?? "none"}");
 
                 _logger.Warn("RawDibFrameUploadWorker", $"Page upload did not complete immediately. ScanSessionId={frame.ScanSessionId}, JobId={frame.JobId}, PageNo={frame.PageNo}, LocalDocumentId={localDocumentId}, PendingStoreUsed=True, ErrorCode={uploadResult.ErrorCode ?? "none"}, Error={uploadResult.ErrorMessage ?? "none"}.");
             }
@@ -368,13 +342,11 @@ internal sealed class RawDibFrameUploadWorker
             summary.LastErrorMessage = ex.Message;
 
             performanceTrace?.Mark(
-                producerLane: "RawDibFrameUploadWorker",
-                name: "upload_worker.page.failed",
-                frameLocalId: 0,
-                frameSequence: 0,
-                frameIndex: summary.ProcessedPageCount,
+                category: "RawDibFrameUploadWorker",
+                operation: "upload_worker.page.failed",
+                callbackPageCount: summary.ProcessedPageCount,
                 queue: queue,
-                details: $"PageNo={frame.PageNo}, LocalDocumentId={localDocumentId}, Error={ex.Message}");
+                detail: $"PageNo={frame.PageNo}, LocalDocumentId={localDocumentId}, Error={ex.Message}");
 
             _logger.Error("RawDibFrameUploadWorker", $"Raw DIB page processing failed. ScanSessionId={frame.ScanSessionId}, JobId={frame.JobId}, PageNo={frame.PageNo}, LocalDocumentId={localDocumentId}.", ex);
         }

@@ -472,7 +472,7 @@ internal sealed class ScannerDeviceMonitor
     /// </summary>
     private static bool IsProbeAuthoritative(DeviceState deviceState)
     {
-        return deviceState is DeviceState.READY or DeviceState.UNAVAILABLE or DeviceState.OFFLINE or DeviceState.ERROR;
+        return deviceState is DeviceState.READY or DeviceState.DISCONNECTED or DeviceState.ERROR;
     }
 
     /// <summary>

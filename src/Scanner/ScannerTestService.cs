@@ -179,7 +179,7 @@ internal sealed class ScannerTestService
             performanceTrace.Mark(
                 "ScannerTestService",
                 "scanner_test.queue.complete.called",
-                pageCount: summary.CallbackPageCount,
+                callbackPageCount: summary.CallbackPageCount,
                 queue: rawDibFrameQueue);
             _logger.Info(
                 "ScannerTestService",
@@ -327,7 +327,7 @@ internal sealed class ScannerTestService
             "ScannerTestService",
             "scanner_test.worker_drain.start",
             detail: $"TimeoutMs={timeoutMs}",
-            pageCount: summary.CallbackPageCount,
+            callbackPageCount: summary.CallbackPageCount,
             queue: queue);
         _logger.Info(
             "ScannerTestService",
@@ -344,7 +344,7 @@ internal sealed class ScannerTestService
             performanceTrace.Mark(
                 "ScannerTestService",
                 "scanner_test.worker_drain.timeout",
-                pageCount: summary.CallbackPageCount,
+                callbackPageCount: summary.CallbackPageCount,
                 queue: queue,
                 detail: $"TimeoutMs={timeoutMs}, DrainElapsedMs={stopwatch.ElapsedMilliseconds}, GeneratedFileCount={summary.GeneratedFileCount}");
             // After a timeout the worker task is not awaited. The returned summary is the same
@@ -369,7 +369,7 @@ internal sealed class ScannerTestService
             performanceTrace.Mark(
                 "ScannerTestService",
                 "scanner_test.worker_drain.end",
-                pageCount: resultSummary.CallbackPageCount,
+                callbackPageCount: resultSummary.CallbackPageCount,
                 queue: queue,
                 detail: $"TimedOut=False, DrainElapsedMs={stopwatch.ElapsedMilliseconds}");
             return new WorkerDrainResult(resultSummary, TimedOut: false);
@@ -383,7 +383,7 @@ internal sealed class ScannerTestService
             performanceTrace.Mark(
                 "ScannerTestService",
                 "scanner_test.worker_drain.failed",
-                pageCount: summary.CallbackPageCount,
+                callbackPageCount: summary.CallbackPageCount,
                 queue: queue,
                 detail: $"Error={exception.Message}");
             // The caller's summary is returned instead of the worker's result, so any pages it

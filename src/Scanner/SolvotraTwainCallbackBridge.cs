@@ -112,7 +112,7 @@ internal sealed class SolvotraTwainCallbackBridge
         performanceTrace?.Mark(
             "SolvotraTwainCallbackBridge",
             "callback.session.start",
-            frameQueue: frameSink as RawDibFrameQueue,
+            queue: frameSink as RawDibFrameQueue,
             detail: $"DeviceName='{deviceName}', HasFrameSink={frameSink is not null}");
 
         _logger.Info(
@@ -139,8 +139,8 @@ internal sealed class SolvotraTwainCallbackBridge
             session.PerformanceTrace?.Mark(
                 "SolvotraTwainCallbackBridge",
                 "callback.session.end",
-                pageNo: transferredPageCount,
-                frameQueue: session.FrameSink as RawDibFrameQueue,
+                callbackPageCount: transferredPageCount,
+                queue: session.FrameSink as RawDibFrameQueue,
                 detail: $"DeviceName='{session.DeviceName}'");
             _logger.Info(
                 "SolvotraTwainCallbackBridge",

@@ -129,15 +129,12 @@ internal sealed class StubScannerAdapter : IScannerAdapter
             var mimeType = CreateOutputFile(request.OutputFilePath, request);
 
             _logger.Info(nameof(StubScannerAdapter), $"Created simulated scan file at {request.OutputFilePath}.");
-            // Only one page is produced. Pixel size and file size are reported as 0.
+            // Only one page is produced.
             return ScanResult.Success(
-                outputFilePath: request.OutputFilePath,
-                mimeType: mimeType,
+                filePath: request.OutputFilePath,
+                contentType: mimeType,
                 deviceName: deviceName,
-                scannedCount: 1,
-                imageWidthPx: 0,
-                imageHeightPx: 0,
-                estimatedFileSizeBytes: 0);
+                pageCount: 1);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {

@@ -405,7 +405,7 @@ internal sealed class AgentStatusStore
             var authFailed = snapshot.ServerConnectivityState == ServerConnectivityState.AUTH_FAILED;
             return new TraySummary(
                 TraySummaryState.ERROR,
-                authFailed ? TraySummaryReason.UPLOAD_AUTH_FAILED : TraySummaryReason.UPLOAD_FAILED_PERMANENT,
+                authFailed ? TraySummaryReason.UPLOAD_AUTH_FAILED : TraySummaryReason.PERMANENT_UPLOAD_FAILURE,
                 authFailed ? "Agent API Key 인증 실패로 업로드할 수 없는 문서가 있습니다." : "재전송할 수 없는 업로드 실패가 있습니다.",
                 authFailed ? "설정에서 Agent API Key를 다시 저장하세요. 보류 문서 재전송만으로는 해결되지 않습니다." : "상태 보기와 로그를 확인한 뒤 필요한 문서를 다시 처리하세요.");
         }
@@ -511,7 +511,7 @@ internal sealed class AgentStatusStore
                 "확인이 끝날 때까지 잠시 기다려 주세요.");
         }
 
-        if (snapshot.ScanJobState is ScanJobState.MANUAL_SCAN_IN_PROGRESS or ScanJobState.CONFIRMING_STORAGE or ScanJobState.PERSISTING_ARTIFACT)
+        if (snapshot.ScanJobState is ScanJobState.SCANNING or ScanJobState.PREPARING or ScanJobState.FINALIZING)
         {
             return new TraySummary(
                 TraySummaryState.WORKING,
@@ -596,7 +596,7 @@ internal sealed class AgentStatusStore
         return snapshot.RuntimeState is AgentRuntimeState.STARTING or AgentRuntimeState.STOPPING
             || snapshot.DeviceState is DeviceState.DETECTING or DeviceState.BUSY
             || snapshot.ServerConnectivityState == ServerConnectivityState.CHECKING
-            || snapshot.ScanJobState is ScanJobState.MANUAL_SCAN_IN_PROGRESS or ScanJobState.CONFIRMING_STORAGE or ScanJobState.PERSISTING_ARTIFACT
+            || snapshot.ScanJobState is ScanJobState.SCANNING or ScanJobState.PREPARING or ScanJobState.FINALIZING
             || snapshot.UploadState == UploadState.UPLOADING;
     }
 

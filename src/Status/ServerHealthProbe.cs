@@ -36,7 +36,7 @@ internal sealed class ServerHealthProbe
             {
                 // The key is checked only after the health endpoint succeeds, so an unreachable
                 // server never shows up as an authentication failure.
-                var authPreflight = await _authPreflightClient.CheckAsync("server-health", cancellationToken: cancellationToken);
+                var authPreflight = await _authPreflightClient.CheckAsync("server-health", jobId: null, cancellationToken: cancellationToken);
                 if (authPreflight.IsSuccess)
                 {
                     // Only the fully healthy path stamps CheckedAt; every other outcome returns

@@ -207,7 +207,7 @@ internal sealed class DocumentUploadClient : IDisposable
     {
         var code = (int)statusCode;
         // 408, 429 and any 5xx count as retryable; other 4xx do not.
-        return statusCode is HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests
+        return statusCode is HttpStatusCode.RequestTimeout or (HttpStatusCode)429
             || (code >= 500 && code <= 599);
     }
 

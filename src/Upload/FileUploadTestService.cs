@@ -104,7 +104,7 @@ internal sealed class FileUploadTestService
             LocalDocumentId = localDocumentId,
             FilePath = workingFilePath,
             OriginalFileName = originalFileName,
-            UploadState = IsPermanentFailure(result.ErrorCode) ? UploadState.Failed : UploadState.Pending,
+            UploadState = IsPermanentFailure(result.ErrorCode) ? UploadState.FAILED_PERMANENT : UploadState.RETRY_WAITING,
             PendingRegistered = true,
             Message = result.ErrorMessage ?? "파일 업로드 테스트가 pending 또는 failed 상태로 저장되었습니다.",
             ErrorCode = result.ErrorCode,

@@ -119,7 +119,7 @@ internal sealed class UploadAuthPreflightClient
     {
         var code = (int)statusCode;
         // For example 408, 429 and 503 are retryable, while 404 is not.
-        return statusCode is HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests || code >= 500 && code <= 599;
+        return statusCode is HttpStatusCode.RequestTimeout or (HttpStatusCode)429 || code >= 500 && code <= 599;
     }
 
     private static string FormatHttpStatus(HttpStatusCode statusCode)

@@ -279,7 +279,7 @@ internal sealed class UploadCoordinator
                 "인증 실패: 저장된 Agent API Key가 유효하지 않습니다. 설정에서 운영 Agent 서버 접속 키를 다시 저장해야 하며, 보류 업로드 재전송만으로는 해결되지 않습니다.",
                 statusCode),
             HttpStatusCode.BadRequest or HttpStatusCode.NotFound => UploadAttemptResult.PermanentFailure("upload.permanent", message, statusCode),
-            HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests => UploadAttemptResult.RetryableFailure("upload.retryable", message, statusCode),
+            HttpStatusCode.RequestTimeout or (HttpStatusCode)429 => UploadAttemptResult.RetryableFailure("upload.retryable", message, statusCode),
             _ when (int?)statusCode is >= 500 and <= 599 => UploadAttemptResult.RetryableFailure("upload.retryable", message, statusCode),
             _ => UploadAttemptResult.PermanentFailure("upload.permanent", message, statusCode)
         };
