@@ -13,7 +13,7 @@ build:
 	cp $(APP_OUT)/SolvotraTwainScan.dll $(TEST_OUT)/
 
 test: build
-	xvfb-run -a mono $(XUNIT) $(TEST_OUT)/SOLVOTRA.ScannerAgent.Tray.Tests.dll -parallel none
+	xvfb-run -a mono $(XUNIT) $(TEST_OUT)/SOLVOTRA.ScannerAgent.Tray.Tests.dll -parallel none -noshadow
 
 run: build
 	bash stubs/run-tray.sh
