@@ -46,6 +46,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
     private readonly Control _messageWindow;
     private readonly ContextMenuStrip _menu;
     private readonly NotifyIcon _notifyIcon;
+    private StatusForm? _statusForm;
 
     public TrayApplicationContext(
         ScannerAgentRuntime runtime,
@@ -94,14 +95,13 @@ internal sealed class TrayApplicationContext : ApplicationContext
         AddMenuItem("스캐너 상태 다시 확인", RecheckScannerAsync);
         AddMenuItem("서버 연결 상태 확인", CheckServerAsync);
         _menu.Items.Add(new ToolStripSeparator());
-        _menu.Items.Add("종료", null, (_, _) => ExitThread());
+        _menu.Items.Add("종료", null, (_, _) => Exit());
 
         _notifyIcon = new NotifyIcon
         {
             ContextMenuStrip = _menu,
             Visible = true
         };
-        _notifyIcon.DoubleClick += (_, _) => ShowStatus();
         ApplySnapshot(_statusStore.GetSnapshot());
         _statusStore.SnapshotChanged += OnSnapshotChanged;
 
@@ -128,6 +128,21 @@ internal sealed class TrayApplicationContext : ApplicationContext
         }
 
         base.Dispose(disposing);
+    }
+
+    /// <summary>
+    /// A dialog or message box still open runs its own message loop, which would swallow the end of
+    /// the tray loop (seen under Mono), so each open form is closed first and ExitThread waits
+    /// until those loops have unwound.
+    /// </summary>
+    private void Exit()
+    {
+        foreach (var form in Application.OpenForms.Cast<Form>().ToArray())
+        {
+            form.Close();
+        }
+
+        _messageWindow.BeginInvoke(new Action(ExitThread));
     }
 
     private void AddMenuItem(string text, Action action)
@@ -212,10 +227,20 @@ internal sealed class TrayApplicationContext : ApplicationContext
             : scanWorkflow();
     }
 
+    /// <summary>
+    /// Modeless and single: it refreshes itself on every change, so it may stay open while other
+    /// items run, and 종료 is not held up by a dialog loop.
+    /// </summary>
     private void ShowStatus()
     {
-        using var form = new StatusForm(_statusStore);
-        form.ShowDialog();
+        if (_statusForm is null || _statusForm.IsDisposed)
+        {
+            _statusForm = new StatusForm(_statusStore);
+            _statusForm.Show();
+            return;
+        }
+
+        _statusForm.Activate();
     }
 
     private async Task<ActionOutcome?> ScanAndUploadAsync()
