@@ -15,5 +15,15 @@ build:
 test: build
 	xvfb-run -a mono $(XUNIT) $(TEST_OUT)/SOLVOTRA.ScannerAgent.Tray.Tests.dll -parallel none -noshadow
 
+# The tray on an Xvfb display (with trayer as its system tray), the server stand-in on
+# 127.0.0.1:3001 and the device stand-in feeding the sheets of $(FEEDER).
+AGENT_KEY ?= local-agent-key
+FEEDER ?= $(CURDIR)/feeder
+DISPLAY_NUMBER ?= 99
+
 run: build
-	bash stubs/run-tray.sh
+	dotnet stubs/server/bin/Debug/net10.0/SolvotraServerStub.dll --agent-key $(AGENT_KEY) --storage $(CURDIR)/server-data --jobs job-1 & server=$$!; \
+	Xvfb :$(DISPLAY_NUMBER) -screen 0 1280x1024x24 & xvfb=$$!; sleep 1; \
+	DISPLAY=:$(DISPLAY_NUMBER) trayer --edge bottom & \
+	DISPLAY=:$(DISPLAY_NUMBER) SCANNER_STUB_FEEDER_DIR=$(FEEDER) mono $(APP_OUT)/SOLVOTRA.ScannerAgent.Tray.exe; \
+	kill $$server $$xvfb

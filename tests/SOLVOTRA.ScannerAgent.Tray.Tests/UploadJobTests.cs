@@ -114,17 +114,18 @@ public sealed class UploadJobTests : IDisposable
     }
 
     [Fact]
-    public async Task HealthProbeIsOnlineWithTheServerAndOfflineWithoutIt()
+    public async Task HealthMonitorWritesOnlineWithTheServerAndOfflineWithoutIt()
     {
         using var agent = new TestAgent(_server.BaseUrl);
-        var probe = new ServerHealthProbe(agent.HttpClient, agent.Settings, agent.Secrets, agent.Preflight);
+        using var monitor = new ServerHealthMonitor(agent.Settings, agent.StatusStore, agent.Logger, new ServerHealthProbe(agent.HttpClient, agent.Settings, agent.Secrets, agent.Preflight));
 
-        var online = await probe.CheckAsync(CancellationToken.None);
+        await monitor.CheckNowAsync(CancellationToken.None);
+        var online = agent.StatusStore.GetSnapshot();
         _server.Stop();
-        var offline = await probe.CheckAsync(CancellationToken.None);
+        await monitor.CheckNowAsync(CancellationToken.None);
 
-        Assert.Equal(ServerConnectivityState.ONLINE, online.State);
-        Assert.NotNull(online.CheckedAt);
-        Assert.Equal(ServerConnectivityState.OFFLINE, offline.State);
+        Assert.Equal(ServerConnectivityState.ONLINE, online.ServerConnectivityState);
+        Assert.NotNull(online.LastSuccessfulHealthCheckAtUtc);
+        Assert.Equal(ServerConnectivityState.OFFLINE, agent.StatusStore.GetSnapshot().ServerConnectivityState);
     }
 }
