@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Text.RegularExpressions;
 using SOLVOTRA.ScannerAgent.Tray.Configuration;
 using SOLVOTRA.ScannerAgent.Tray.Storage;
 
@@ -6,6 +7,25 @@ namespace SOLVOTRA.ScannerAgent.Tray.Tests;
 
 public sealed class DebugCommandTests
 {
+    [Fact]
+    public void RedactionSelfTestPassesAndPrintsTheRedactedLine()
+    {
+        var (exitCode, output, _) = AgentProcess.Run("--self-test-diagnostic-redaction");
+
+        Assert.Equal(0, exitCode);
+        Assert.Contains("Diagnostic redaction self-test passed.", output);
+        Assert.DoesNotContain("secret-token-123", output);
+    }
+
+    [Fact]
+    public void TwoDebugCommandsAtOnceAreBadUsage()
+    {
+        var (exitCode, _, error) = AgentProcess.Run("--debug-scan-only --self-test-diagnostic-redaction");
+
+        Assert.Equal(2, exitCode);
+        Assert.Contains("Use only one debug command", error);
+    }
+
     [Theory]
     [InlineData(false, 0, "blankDetected=True")]
     [InlineData(true, 1, "blankDetected=False")]
@@ -66,8 +86,36 @@ public sealed class DebugCommandTests
         Assert.Contains("\"fileName\": \"t1-create.png\"", Assert.Single(server.StoredDocuments(jobId)));
     }
 
+    [Fact]
+    public void DebugScanOnlyPrintsOneLinePerSheetWithItsBlankVerdict()
+    {
+        var feeder = Feeder.Load(true, false);
+        Environment.SetEnvironmentVariable(Feeder.Variable, null);
+
+        var (exitCode, output, error) = AgentProcess.Run("--debug-scan-only", new Dictionary<string, string> { [Feeder.Variable] = feeder });
+
+        Assert.True(exitCode == 0, output + error);
+        var pages = Regex.Matches(output, @"^page=\d+ filePath=(.+) blankDetected=(True|False) ", RegexOptions.Multiline).Cast<Match>().ToArray();
+        Assert.Equal(new[] { "False", "True" }, pages.Select(page => page.Groups[2].Value));
+        Assert.All(pages, page => Assert.True(File.Exists(page.Groups[1].Value)));
+    }
+
+    [Fact]
+    public void DebugScanUploadPutsThePrintedPagesOnTheJob()
+    {
+        var feeder = Feeder.Load(true, false, true);
+        Environment.SetEnvironmentVariable(Feeder.Variable, null);
+        using var server = new ServerStandIn(port: 3001);
+
+        var (exitCode, output, error) = RunWithDefaultSecrets($"--debug-scan-upload --job-id {ServerStandIn.JobId}", new Dictionary<string, string> { [Feeder.Variable] = feeder });
+
+        Assert.True(exitCode == 0, output + error);
+        Assert.Contains($"--debug-scan-upload completed for job {ServerStandIn.JobId}.", output);
+        Assert.Equal(2, server.StoredDocuments(ServerStandIn.JobId).Length);
+    }
+
     /// <summary>The exe reads its keys from the default storage root, so they are put there for the run only.</summary>
-    private static (int ExitCode, string Output, string Error) RunWithDefaultSecrets(string arguments)
+    private static (int ExitCode, string Output, string Error) RunWithDefaultSecrets(string arguments, IDictionary<string, string>? environment = null)
     {
         var api = new ApiSettings();
         var secrets = new ProtectedSecretStore(AppPaths.CreateDefault());
@@ -75,7 +123,7 @@ public sealed class DebugCommandTests
         secrets.SetSecret(api.AccessTokenSecretName, ServerStandIn.AccessToken);
         try
         {
-            return AgentProcess.Run(arguments);
+            return AgentProcess.Run(arguments, environment);
         }
         finally
         {

@@ -1,7 +1,5 @@
-using SOLVOTRA.ScannerAgent.Tray.Configuration;
 using SOLVOTRA.ScannerAgent.Tray.Integration;
 using SOLVOTRA.ScannerAgent.Tray.Scanner;
-using SOLVOTRA.ScannerAgent.Tray.Storage;
 
 namespace SOLVOTRA.ScannerAgent.Tray.Tests;
 
@@ -69,32 +67,5 @@ public sealed class ScanWorkflowTests : IDisposable
     {
         Environment.SetEnvironmentVariable(Feeder.Variable, null);
         _server.Dispose();
-    }
-}
-
-public sealed class ScanUploadCommandTests
-{
-    [Fact]
-    public void DebugScanUploadPutsThePrintedPagesOnTheJob()
-    {
-        var feeder = Feeder.Load(true, false, true);
-        Environment.SetEnvironmentVariable(Feeder.Variable, null);
-        var paths = AppPaths.CreateDefault();
-        var secrets = new ProtectedSecretStore(paths);
-        var keyName = new AppSettingsLoader(paths).Load().Api.ApiKeySecretName;
-        using var server = new ServerStandIn(port: 3001);
-        secrets.SetSecret(keyName, ServerStandIn.AgentKey);
-        try
-        {
-            var (exitCode, output, error) = AgentProcess.Run($"--debug-scan-upload --job-id {ServerStandIn.JobId}", new Dictionary<string, string> { [Feeder.Variable] = feeder });
-
-            Assert.True(exitCode == 0, output + error);
-            Assert.Contains($"--debug-scan-upload completed for job {ServerStandIn.JobId}.", output);
-            Assert.Equal(2, server.StoredDocuments(ServerStandIn.JobId).Length);
-        }
-        finally
-        {
-            secrets.DeleteSecret(keyName);
-        }
     }
 }

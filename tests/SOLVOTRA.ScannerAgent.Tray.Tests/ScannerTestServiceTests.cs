@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using SOLVOTRA.ScannerAgent.Tray.Integration;
 using SOLVOTRA.ScannerAgent.Tray.Models;
 using SOLVOTRA.ScannerAgent.Tray.Scanner;
@@ -65,20 +64,6 @@ public sealed class ScannerTestServiceTests : IDisposable
 
         Assert.True(result.IsSuccess, result.Message);
         Assert.Equal("SolvotraTwainScan Stub", result.ActualOpenedDeviceName);
-    }
-
-    [Fact]
-    public void DebugScanOnlyPrintsOneLinePerSheetWithItsBlankVerdict()
-    {
-        var feeder = Feeder.Load(true, false);
-        Environment.SetEnvironmentVariable(Feeder.Variable, null);
-
-        var (exitCode, output, error) = AgentProcess.Run("--debug-scan-only", new Dictionary<string, string> { [Feeder.Variable] = feeder });
-
-        Assert.True(exitCode == 0, output + error);
-        var pages = Regex.Matches(output, @"^page=\d+ filePath=(.+) blankDetected=(True|False) ", RegexOptions.Multiline).Cast<Match>().ToArray();
-        Assert.Equal(new[] { "False", "True" }, pages.Select(page => page.Groups[2].Value));
-        Assert.All(pages, page => Assert.True(File.Exists(page.Groups[1].Value)));
     }
 
     public void Dispose()
