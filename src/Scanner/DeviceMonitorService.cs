@@ -1,3 +1,4 @@
+using SOLVOTRA.ScannerAgent.Tray.Common;
 using SOLVOTRA.ScannerAgent.Tray.Configuration;
 using SOLVOTRA.ScannerAgent.Tray.Diagnostics;
 using SOLVOTRA.ScannerAgent.Tray.Models;
@@ -11,7 +12,6 @@ namespace SOLVOTRA.ScannerAgent.Tray.Scanner;
 /// </summary>
 internal sealed class DeviceMonitorService : IDisposable
 {
-    private static readonly TimeSpan StopWaitTimeout = TimeSpan.FromSeconds(1);
     private readonly AppSettings _settings;
     private readonly AgentStatusStore _statusStore;
     private readonly IScannerAdapter _adapter;
@@ -19,8 +19,7 @@ internal sealed class DeviceMonitorService : IDisposable
     // A poll and a recheck never run at the same time, so neither sees the other's SDK session as
     // a busy scanner.
     private readonly SemaphoreSlim _checkLock = new(1, 1);
-    private CancellationTokenSource? _loopCancellationTokenSource;
-    private Task? _loopTask;
+    private readonly PeriodicLoop _loop;
 
     public DeviceMonitorService(AppSettings settings, AgentStatusStore statusStore, IScannerAdapter adapter, FileLogger logger)
     {
@@ -28,19 +27,15 @@ internal sealed class DeviceMonitorService : IDisposable
         _statusStore = statusStore;
         _adapter = adapter;
         _logger = logger;
+        _loop = new PeriodicLoop(nameof(DeviceMonitorService), logger);
     }
 
     public void Start()
     {
-        if (_loopCancellationTokenSource is not null)
-        {
-            return;
-        }
-
-        _loopCancellationTokenSource = new CancellationTokenSource();
-        var cancellationToken = _loopCancellationTokenSource.Token;
-        // The SDK adapter probes synchronously, so the loop runs on a pool thread.
-        _loopTask = Task.Run(() => RunAsync(cancellationToken));
+        _loop.Start(
+            _settings.Startup.RunDeviceDetectionOnStartup,
+            () => TimeSpan.FromSeconds(Math.Max(1, _settings.Scanner.DevicePollIntervalSeconds)),
+            ProbeAsync);
     }
 
     /// <summary>
@@ -73,28 +68,6 @@ internal sealed class DeviceMonitorService : IDisposable
         }, cancellationToken);
     }
 
-    private async Task RunAsync(CancellationToken cancellationToken)
-    {
-        try
-        {
-            if (_settings.Startup.RunDeviceDetectionOnStartup)
-            {
-                await ProbeAsync(cancellationToken).ConfigureAwait(false);
-            }
-
-            while (true)
-            {
-                // Read on every round, so an interval changed in the settings applies from the next
-                // poll.
-                await Task.Delay(TimeSpan.FromSeconds(Math.Max(1, _settings.Scanner.DevicePollIntervalSeconds)), cancellationToken).ConfigureAwait(false);
-                await ProbeAsync(cancellationToken).ConfigureAwait(false);
-            }
-        }
-        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
-        {
-        }
-    }
-
     private async Task ProbeAsync(CancellationToken cancellationToken)
     {
         await _checkLock.WaitAsync(cancellationToken).ConfigureAwait(false);
@@ -116,7 +89,7 @@ internal sealed class DeviceMonitorService : IDisposable
     private async Task ProbeCoreAsync(CancellationToken cancellationToken)
     {
         var device = await _adapter.GetPrimaryDeviceAsync(cancellationToken).ConfigureAwait(false);
-        var isAuthoritative = IsProbeAuthoritative(device.DeviceState);
+        var isAuthoritative = ScannerDeviceMonitor.IsProbeAuthoritative(device.DeviceState);
         _statusStore.SetDeviceProbeResult(
             device.DeviceState,
             device.DeviceName,
@@ -127,36 +100,8 @@ internal sealed class DeviceMonitorService : IDisposable
         _logger.Info(nameof(DeviceMonitorService), $"Device probe recorded. Adapter={_adapter.AdapterVersion}, DeviceName='{device.DeviceName}', DeviceState={device.DeviceState}, IsAuthoritative={isAuthoritative}, IsSimulated={device.IsSimulated}.");
     }
 
-    /// <summary>
-    /// The same subset that ScannerDeviceMonitor logs as authoritative.
-    /// </summary>
-    private static bool IsProbeAuthoritative(DeviceState deviceState)
-    {
-        return deviceState is DeviceState.READY or DeviceState.DISCONNECTED or DeviceState.ERROR;
-    }
-
     public void Dispose()
     {
-        var cancellationTokenSource = _loopCancellationTokenSource;
-        var loopTask = _loopTask;
-        if (cancellationTokenSource is null)
-        {
-            return;
-        }
-
-        _loopCancellationTokenSource = null;
-        _loopTask = null;
-        cancellationTokenSource.Cancel();
-        try
-        {
-            if (loopTask is not null && !loopTask.Wait(StopWaitTimeout))
-            {
-                _logger.Warn(nameof(DeviceMonitorService), $"Device monitor stop did not complete within {StopWaitTimeout.TotalMilliseconds:0}ms; continuing shutdown.");
-            }
-        }
-        catch
-        {
-            // Shutdown must not fail because the poll loop faulted.
-        }
+        _loop.Dispose();
     }
 }

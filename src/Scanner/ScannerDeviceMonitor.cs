@@ -470,7 +470,7 @@ internal sealed class ScannerDeviceMonitor
     /// DETECTING, BUSY, NOT_DETECTED and UNKNOWN are not treated as definite answers. Only this
     /// subset is logged as authoritative.
     /// </summary>
-    private static bool IsProbeAuthoritative(DeviceState deviceState)
+    internal static bool IsProbeAuthoritative(DeviceState deviceState)
     {
         return deviceState is DeviceState.READY or DeviceState.DISCONNECTED or DeviceState.ERROR;
     }

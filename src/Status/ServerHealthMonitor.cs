@@ -1,3 +1,4 @@
+using SOLVOTRA.ScannerAgent.Tray.Common;
 using SOLVOTRA.ScannerAgent.Tray.Configuration;
 using SOLVOTRA.ScannerAgent.Tray.Diagnostics;
 using SOLVOTRA.ScannerAgent.Tray.Models;
@@ -10,13 +11,11 @@ namespace SOLVOTRA.ScannerAgent.Tray.Status;
 /// </summary>
 internal sealed class ServerHealthMonitor : IDisposable
 {
-    private static readonly TimeSpan StopWaitTimeout = TimeSpan.FromSeconds(1);
     private readonly AppSettings _settings;
     private readonly AgentStatusStore _statusStore;
     private readonly FileLogger _logger;
     private readonly ServerHealthProbe _probe;
-    private CancellationTokenSource? _loopCancellationTokenSource;
-    private Task? _loopTask;
+    private readonly PeriodicLoop _loop;
 
     public ServerHealthMonitor(AppSettings settings, AgentStatusStore statusStore, FileLogger logger, ServerHealthProbe probe)
     {
@@ -24,18 +23,15 @@ internal sealed class ServerHealthMonitor : IDisposable
         _statusStore = statusStore;
         _logger = logger;
         _probe = probe;
+        _loop = new PeriodicLoop(nameof(ServerHealthMonitor), logger);
     }
 
     public void Start()
     {
-        if (_loopCancellationTokenSource is not null)
-        {
-            return;
-        }
-
-        _loopCancellationTokenSource = new CancellationTokenSource();
-        var cancellationToken = _loopCancellationTokenSource.Token;
-        _loopTask = Task.Run(() => RunAsync(cancellationToken));
+        _loop.Start(
+            _settings.Startup.RunHealthCheckOnStartup,
+            () => TimeSpan.FromSeconds(Math.Max(1, _settings.Api.HealthCheckIntervalSeconds)),
+            CheckAsync);
     }
 
     /// <summary>
@@ -46,28 +42,6 @@ internal sealed class ServerHealthMonitor : IDisposable
     {
         _statusStore.SetServerState(ServerConnectivityState.CHECKING, "서버 연결 상태를 확인하는 중입니다.");
         return Task.Run(() => CheckAsync(cancellationToken), cancellationToken);
-    }
-
-    private async Task RunAsync(CancellationToken cancellationToken)
-    {
-        try
-        {
-            if (_settings.Startup.RunHealthCheckOnStartup)
-            {
-                await CheckAsync(cancellationToken).ConfigureAwait(false);
-            }
-
-            while (true)
-            {
-                // Read on every round, so an interval changed in the settings applies from the next
-                // check.
-                await Task.Delay(TimeSpan.FromSeconds(Math.Max(1, _settings.Api.HealthCheckIntervalSeconds)), cancellationToken).ConfigureAwait(false);
-                await CheckAsync(cancellationToken).ConfigureAwait(false);
-            }
-        }
-        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
-        {
-        }
     }
 
     private async Task CheckAsync(CancellationToken cancellationToken)
@@ -81,26 +55,6 @@ internal sealed class ServerHealthMonitor : IDisposable
 
     public void Dispose()
     {
-        var cancellationTokenSource = _loopCancellationTokenSource;
-        var loopTask = _loopTask;
-        if (cancellationTokenSource is null)
-        {
-            return;
-        }
-
-        _loopCancellationTokenSource = null;
-        _loopTask = null;
-        cancellationTokenSource.Cancel();
-        try
-        {
-            if (loopTask is not null && !loopTask.Wait(StopWaitTimeout))
-            {
-                _logger.Warn(nameof(ServerHealthMonitor), $"Server health monitor stop did not complete within {StopWaitTimeout.TotalMilliseconds:0}ms; continuing shutdown.");
-            }
-        }
-        catch
-        {
-            // Shutdown must not fail because the check loop faulted.
-        }
+        _loop.Dispose();
     }
 }
