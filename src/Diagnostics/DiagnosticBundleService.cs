@@ -42,11 +42,11 @@ internal sealed class DiagnosticBundleService
 	{
 		Directory.CreateDirectory(_paths.DiagnosticsDirectory);
 
-		// Second-resolution UTC timestamp; two bundles within the same second get the same name
-		// and ZipArchiveMode.Create then fails on the existing file.
+		// Millisecond-resolution UTC timestamp, so two bundles within the same second get their own
+		// names and ZipArchiveMode.Create never meets an existing file.
 		var bundlePath = Path.Combine(
 			_paths.DiagnosticsDirectory,
-			$"diagnostic-{DateTime.UtcNow:yyyyMMdd-HHmmss}.zip");
+			$"diagnostic-{DateTime.UtcNow:yyyyMMdd-HHmmss-fff}.zip");
 
 		// The archive is disposed at the end of the method, which writes the central directory;
 		// the path is returned only after all entries were added.
@@ -124,11 +124,15 @@ internal sealed class DiagnosticBundleService
 			@"(?i)([a-z]:\\|\\\\)[^\s""']+",
 			match => RedactPath(match.Value));
 
-		// Any remaining run of seven or more digits is masked but keeps its last four digits.
+		// Any remaining run of seven or more digits is masked but keeps its last four digits. A bare
+		// JSON number value ("totalBytes": 1048576, "MinWhiteRatio": 0.97499999999999998) is
+		// quoted with its tag, so the JSON stays parseable.
 		redacted = Regex.Replace(
 			redacted,
-			@"\b\d{7,}\b",
-			match => MaskNumber(match.Value, "number"));
+			@"((?<!\\)"":\s*)?(\d{1,6}\.)?\b(\d{7,})\b",
+			match => match.Groups[1].Success
+				? $"{match.Groups[1].Value}\"{match.Groups[2].Value}{MaskNumber(match.Groups[3].Value, "number")}\""
+				: match.Groups[2].Value + MaskNumber(match.Groups[3].Value, "number"));
 
 		return redacted;
 	}

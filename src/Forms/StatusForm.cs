@@ -48,10 +48,18 @@ internal sealed partial class StatusForm : Form
         }
 
         // The store may raise SnapshotChanged from a non-UI thread; BeginInvoke queues the update
-        // without blocking the raising thread.
+        // without blocking the raising thread. A handle destroyed meanwhile by a close on the UI
+        // thread leaves nothing to refresh.
         if (InvokeRequired)
         {
-            BeginInvoke(new Action(() => RefreshText(snapshot)));
+            try
+            {
+                BeginInvoke(new Action(() => RefreshText(snapshot)));
+            }
+            catch (InvalidOperationException)
+            {
+            }
+
             return;
         }
 
@@ -155,7 +163,7 @@ internal sealed partial class StatusForm : Form
             .AppendLine("---------")
             .AppendLine($"연결 장치명         : {EmptyToDash(snapshot.DeviceName)}")
             .AppendLine($"설정 장치명         : {EmptyToDash(snapshot.PreferredDeviceName)}")
-            .AppendLine($"실제 사용 장치명    : {EmptyToDash(snapshot.LastActualDataSourceName ?? snapshot.LastSuccessfulOpenDeviceName)}")
+            .AppendLine($"실제 사용 장치명    : {EmptyToDash(FirstNonEmpty(snapshot.LastActualDataSourceName, snapshot.LastSuccessfulOpenDeviceName))}")
             .AppendLine($"최근 정상 장치명    : {EmptyToDash(snapshot.LastSuccessfulDeviceName)}")
             .AppendLine($"자동 감지 장치명    : {EmptyToDash(snapshot.LastProbeDeviceName)}")
             .AppendLine($"최근 Open 성공      : {FormatLocal(snapshot.LastSuccessfulOpenAtUtc)}")

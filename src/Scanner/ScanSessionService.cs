@@ -760,11 +760,13 @@ internal sealed class ScanSessionService
         var closeStopwatch = Stopwatch.StartNew();
         // Close runs on the thread pool and races a delay of closeTimeoutMs. If the delay wins,
         // the Close task is left running and is never awaited. Its result or exception is then not
-        // observed here.
+        // observed here, but the native session stays taken until it returns, so no other session
+        // opens the SDK while it still closes.
         var closeTask = Task.Run(SolvotraTwainNative.Close);
         var completedTask = await Task.WhenAny(closeTask, Task.Delay(closeTimeoutMs));
         if (!ReferenceEquals(completedTask, closeTask))
         {
+            SolvotraTwainNative.HoldScanSessionUntil(closeTask);
             closeStopwatch.Stop();
             performanceTrace.Mark(nameof(ScanSessionService), "scanner.close_timeout", SafeGetTwainState(), SafeGetConditionCode(), _callbackBridge.TransferredPageCount, callbackFrameQueue, BuildCloseDiagnosticDetail(options, _callbackBridge.GetTransferStatus(), callbackFrameQueue, $"CloseTimeoutMs={closeTimeoutMs}, CloseElapsedMs={closeStopwatch.ElapsedMilliseconds}"));
             _logger.Error(nameof(ScanSessionService), "SDK close timeout. Close call was abandoned to avoid blocking the Agent. " + BuildCloseDiagnosticDetail(options, _callbackBridge.GetTransferStatus(), callbackFrameQueue, $"CloseTimeoutMs={closeTimeoutMs}, CloseElapsedMs={closeStopwatch.ElapsedMilliseconds}"));

@@ -84,7 +84,8 @@ internal sealed class ScannerDeviceMonitor
         try
         {
             // If the state read throws, twainState stays 0, which MapDeviceState turns into
-            // NOT_DETECTED. The exception is logged further down instead of being rethrown.
+            // NOT_DETECTED. The exception is logged further down instead of being rethrown; a DLL
+            // that cannot be loaded goes on to the catch blocks below.
             var twainStateResult = TryGetTwainState(out var twainState, out var twainStateException);
             var conditionCode = SafeGetConditionCode();
             // The built-in default device name is swapped for the generic TWAIN label in what is
@@ -305,12 +306,13 @@ internal sealed class ScannerDeviceMonitor
                 Message = "스캐너 Open 검증이 완료되었습니다."
             };
         }
-        catch (Exception exception) when (exception is BadImageFormatException or DllNotFoundException or EntryPointNotFoundException or InvalidOperationException or AccessViolationException)
+        catch (Exception exception)
         {
             // Every value in this log line comes from a fresh "Safe" read, because the exception
-            // may have hit before any local values were assigned.
+            // may have hit before any local values were assigned. A DSM left open is closed, as
+            // after a failed Open.
             _logger.Error("ScannerDeviceMonitor", $"scanner.device.open.failed PreferredDeviceName='{_settings.PreferredDeviceName}', RequestedDataSourceName='{FormatEmpty(requestedDataSourceName)}', RequestedDataSourceNameLength={requestedDataSourceName.Length}, {DescribeDataSourceRead("CurrentDataSourceName", ReadDataSourceName())}, SelectedDeviceName='{selectedDeviceName}', ActualOpenedDeviceName='unknown', ActualOpenedDeviceNameLength=0, TwainState={SafeGetTwainState()}, DsmLoaded={IsDsmLoaded(SafeGetTwainState())}, DsmOpen={IsDsmOpen(SafeGetTwainState())}, ResultCode=none, NativeErrorCode=none, ConditionCode={SafeGetConditionCode()}, FailureStage=OpenDSM, NativeLogDirectory='{FormatEmpty(_nativeLogDirectory)}', NativeLogFilePath='{FormatEmpty(ResolveLatestNativeLogFile())}', Error={exception.Message}", exception);
-            return new ScannerOpenCheckResult
+            var failure = new ScannerOpenCheckResult
             {
                 IsSuccess = false,
                 PreferredDeviceName = _settings.PreferredDeviceName,
@@ -327,12 +329,17 @@ internal sealed class ScannerDeviceMonitor
                 FailureStage = "OpenDSM",
                 Message = exception.Message
             };
+            if (failure.DsmOpen)
+            {
+                TryCloseAfterOpenCheck(selectedDeviceName);
+            }
+            return failure;
         }
     }
 
     /// <summary>
     /// Returns false and sets the state to 0 if the call throws, and hands back the exception so
-    /// the caller can log its type.
+    /// the caller can log its type. A DLL that cannot be loaded is thrown on to the caller.
     /// </summary>
     private static bool TryGetTwainState(out int twainState, out Exception? exception)
     {
@@ -342,7 +349,7 @@ internal sealed class ScannerDeviceMonitor
             exception = null;
             return true;
         }
-        catch (Exception caught)
+        catch (Exception caught) when (caught is not (BadImageFormatException or DllNotFoundException))
         {
             twainState = 0;
             exception = caught;

@@ -51,12 +51,13 @@ internal sealed class ScannerTestService
         // The session id combines a UTC timestamp to the millisecond with a GUID, so two tests in
         // the same millisecond still get distinct directories and file names.
         var scanSessionId = $"scanner_test_{DateTimeOffset.UtcNow:yyyyMMddHHmmssfff}_{Guid.NewGuid():N}";
-        // The output directory is created before the try, so every outcome, including failures,
-        // reports the same directory.
-        var outputDirectory = _scannedFileStore.CreateTestScanDirectory(scanSessionId);
+        // The output directory is created first inside the try, so a folder that cannot be made
+        // is a failed outcome and the finally still releases the gate.
+        var outputDirectory = string.Empty;
         var performanceTrace = new ScanPerformanceTrace(_logger, scanSessionId, scanSessionId);
         try
         {
+            outputDirectory = _scannedFileStore.CreateTestScanDirectory(scanSessionId);
             performanceTrace.Mark(
                 "ScannerTestService",
                 "scanner_test.command.start",

@@ -35,6 +35,16 @@ internal static class SolvotraTwainNative
     }
 
     /// <summary>
+    /// Keeps the session taken until the task ends, even after the lease that took it is released:
+    /// for a Close that was abandoned while it still runs in the SDK.
+    /// </summary>
+    public static void HoldScanSessionUntil(Task task)
+    {
+        Interlocked.Increment(ref _scanSessionActive);
+        task.ContinueWith(_ => Interlocked.Decrement(ref _scanSessionActive), TaskScheduler.Default);
+    }
+
+    /// <summary>
     /// Runs SetInitialize once per process; later calls get the first result with
     /// AlreadyInitialized set.
     /// </summary>
@@ -303,7 +313,7 @@ internal static class SolvotraTwainNative
         {
             if (Interlocked.Exchange(ref _disposed, 1) == 0)
             {
-                Volatile.Write(ref _scanSessionActive, 0);
+                Interlocked.Decrement(ref _scanSessionActive);
             }
         }
     }

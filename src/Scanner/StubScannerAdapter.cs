@@ -232,15 +232,18 @@ internal sealed class StubScannerAdapter : IScannerAdapter
     private static void CreatePdf(string outputFilePath)
     {
         var label = "전자문서추출기 SOLVOTRA 테스트 스캔";
-        var bodyText = $"BT /F1 24 Tf 72 760 Td ({label}) Tj ET";
+        // The label goes out as UCS-2 (big-endian) hex for a Korean CID font, as an ASCII
+        // string would turn its Hangul into question marks.
+        var bodyText = $"BT /F1 24 Tf 72 760 Td <{Convert.ToHexString(System.Text.Encoding.BigEndianUnicode.GetBytes(label))}> Tj ET";
         var contentBytes = System.Text.Encoding.ASCII.GetBytes(bodyText);
         var objects = new[]
         {
             "1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj",
             "2 0 obj << /Type /Pages /Kids [3 0 R] /Count 1 >> endobj",
             "3 0 obj << /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >> endobj",
-            "4 0 obj << /Type /Font /Subtype /Type1 /BaseFont /Helvetica >> endobj",
+            "4 0 obj << /Type /Font /Subtype /Type0 /BaseFont /HYGoThic-Medium /Encoding /UniKS-UCS2-H /DescendantFonts [<< /Type /Font /Subtype /CIDFontType0 /BaseFont /HYGoThic-Medium /CIDSystemInfo << /Registry (Adobe) /Ordering (Korea1) /Supplement 1 >> /FontDescriptor 6 0 R >>] >> endobj",
             $"5 0 obj << /Length {contentBytes.Length} >> stream\n{bodyText}\nendstream endobj",
+            "6 0 obj << /Type /FontDescriptor /FontName /HYGoThic-Medium /Flags 6 /FontBBox [-6 -145 1003 880] /ItalicAngle 0 /Ascent 880 /Descent -120 /CapHeight 880 /StemV 58 >> endobj",
         };
 
         using var stream = new FileStream(outputFilePath, FileMode.Create, FileAccess.Write, FileShare.None);

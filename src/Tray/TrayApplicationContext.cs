@@ -190,10 +190,18 @@ internal sealed class TrayApplicationContext : ApplicationContext
             return;
         }
 
-        // The store raises the event on whichever thread changed it.
+        // The store raises the event on whichever thread changed it. A window disposed meanwhile on
+        // the UI thread leaves nothing to update.
         if (_messageWindow.InvokeRequired)
         {
-            _messageWindow.BeginInvoke(new Action(() => ApplySnapshot(snapshot)));
+            try
+            {
+                _messageWindow.BeginInvoke(new Action(() => ApplySnapshot(snapshot)));
+            }
+            catch (InvalidOperationException)
+            {
+            }
+
             return;
         }
 

@@ -12,7 +12,8 @@
  * feeder disabled only the first sheet is scanned, as from a flatbed. Sheets are passed on as they
  * are; under Mono (libgdiplus) the agent handles 24-bit BMPs for every page format, 8-bit and 1-bit
  * ones for all but TIFF, and no 32-bit ones with alpha, so make them with e.g.
- * `convert page.png -alpha off -type TrueColor sheet.bmp`.
+ * `convert page.png -alpha off -type TrueColor sheet.bmp`. SCANNER_STUB_CLOSE_DELAY_MS makes Close
+ * take that many milliseconds, as a driver that is slow to let the device go.
  *
  * Build (gives a shared object that Mono loads from beside the exe under the DLL's name):
  *   gcc -shared -fPIC -o SolvotraTwainScan.dll SolvotraTwainScan.c
@@ -30,6 +31,7 @@
 #include <time.h>
 
 #define FEEDER_DIR_VARIABLE "SCANNER_STUB_FEEDER_DIR"
+#define CLOSE_DELAY_VARIABLE "SCANNER_STUB_CLOSE_DELAY_MS"
 #define DEFAULT_SOURCE_NAME "SolvotraTwainScan Stub"
 
 /* Result codes (SolvotraTwainResultCode) and condition codes used here. */
@@ -525,6 +527,16 @@ void StopScan(void)
 int Close(void)
 {
     log_line("Close State=%d", g_state);
+    const char *delay = getenv(CLOSE_DELAY_VARIABLE);
+    if (delay != NULL)
+    {
+        long milliseconds = atol(delay);
+        struct timespec pause = { milliseconds / 1000, (milliseconds % 1000) * 1000000L };
+        /* Mono's signals cut a sleep short; the rest is slept again. */
+        while (nanosleep(&pause, &pause) == -1 && errno == EINTR)
+        {
+        }
+    }
     g_stop_requested = 1;
     for (int state = g_state - 1; state >= 0; state--)
     {

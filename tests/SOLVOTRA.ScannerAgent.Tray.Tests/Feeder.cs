@@ -9,6 +9,9 @@ internal static class Feeder
 {
     public const string Variable = "SCANNER_STUB_FEEDER_DIR";
 
+    /// <summary>Milliseconds the stand-in's Close takes, as a driver slow to let the device go.</summary>
+    public const string CloseDelayVariable = "SCANNER_STUB_CLOSE_DELAY_MS";
+
     // The native side keeps the last callbacks it was given; as in the agent, adapters live as long as the process.
     private static readonly List<SolvotraTwainSdkAdapter> Adapters = [];
 

@@ -56,6 +56,39 @@ public sealed class ScannerTestServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task ATestFolderThatCannotBeMadeFailsThatTestOnly()
+    {
+        Feeder.Load(true);
+        var testScans = Path.Combine(_agent.Paths.RootDirectory, "test-scans");
+        File.WriteAllText(testScans, "a file where the folder goes");
+
+        var failed = await ScanAsync();
+        File.Delete(testScans);
+        var next = await ScanAsync();
+
+        Assert.Equal("scanner.scan_failed", failed.ErrorCode);
+        Assert.True(next.IsSuccess, next.ErrorMessage);
+    }
+
+    [Fact]
+    public async Task AnAbandonedCloseKeepsTheDeviceUntilItReturns()
+    {
+        Feeder.Load(true);
+        _agent.Settings.Scanner.SdkCloseTimeoutMs = 1000;
+        Environment.SetEnvironmentVariable(Feeder.CloseDelayVariable, "3000");
+
+        var first = await ScanAsync();
+        var second = await ScanAsync();
+        Environment.SetEnvironmentVariable(Feeder.CloseDelayVariable, null);
+        await Task.Delay(2500);
+        var third = await ScanAsync();
+
+        Assert.True(first.IsSuccess, first.ErrorMessage);
+        Assert.Equal("scanner.scan_already_running", second.ErrorCode);
+        Assert.True(third.IsSuccess, third.ErrorMessage);
+    }
+
+    [Fact]
     public async Task VerifyOpenReportsTheOpenedSource()
     {
         Feeder.Load();

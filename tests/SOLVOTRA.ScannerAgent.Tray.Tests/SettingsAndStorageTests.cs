@@ -73,6 +73,8 @@ public sealed class SettingsAndStorageTests : IDisposable
             CreatedAtUtc = DateTimeOffset.UtcNow
         };
         await store.AddNewAsync(package, UploadAttemptResult.RetryableFailure("network.offline", "down"), DateTimeOffset.UtcNow.AddMinutes(5), CancellationToken.None);
+        Directory.CreateDirectory(_paths.PendingFilesDirectory);
+        File.WriteAllBytes(package.FilePath, new byte[1_000_000]);
 
         var bundlePath = new DiagnosticBundleService(_paths, new FileLogger(_paths)).CreateBundle();
 
@@ -88,6 +90,10 @@ public sealed class SettingsAndStorageTests : IDisposable
         Assert.Equal(1, record.GetProperty("retryCount").GetInt32());
         Assert.Equal("network.offline", record.GetProperty("lastErrorCode").GetString());
         Assert.False(string.IsNullOrEmpty(record.GetProperty("nextRetryAtUtc").GetString()));
+        // A folder of a million bytes has its size masked, and directories.json stays JSON.
+        using var directoriesReader = new StreamReader(archive.GetEntry("directories.json")!.Open());
+        using var directories = JsonDocument.Parse(directoriesReader.ReadToEnd());
+        Assert.EndsWith(":last0000]", directories.RootElement.GetProperty("pendingFiles").GetProperty("totalBytes").GetString());
     }
 
     [Fact]
