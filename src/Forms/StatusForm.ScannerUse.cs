@@ -1,10 +1,10 @@
-using TrayAppStatusSnapshot = SOLVOTRA.ScannerAgent.Tray.Models.AgentStatusSnapshot;
+using SOLVOTRA.ScannerAgent.Tray.Models;
 
 namespace SOLVOTRA.ScannerAgent.Tray.Forms;
 
 internal sealed partial class StatusForm
 {
-    private static bool HasSuccessfulScannerUse(TrayAppStatusSnapshot snapshot)
+    private static bool HasSuccessfulScannerUse(AgentStatusSnapshot snapshot)
     {
         return snapshot.LastSuccessfulScanAtUtc.HasValue || snapshot.LastSuccessfulOpenAtUtc.HasValue;
     }

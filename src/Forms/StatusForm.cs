@@ -1,16 +1,15 @@
 using System.Text;
 using SOLVOTRA.ScannerAgent.Tray.Models;
-using TrayAppStatusSnapshot = SOLVOTRA.ScannerAgent.Tray.Models.AgentStatusSnapshot;
-using TrayAppStatusStore = SOLVOTRA.ScannerAgent.Tray.Status.AgentStatusStore;
+using SOLVOTRA.ScannerAgent.Tray.Status;
 
 namespace SOLVOTRA.ScannerAgent.Tray.Forms;
 
 internal sealed partial class StatusForm : Form
 {
-    private readonly TrayAppStatusStore _statusStore;
+    private readonly AgentStatusStore _statusStore;
     private readonly TextBox _statusTextBox;
 
-    public StatusForm(TrayAppStatusStore statusStore)
+    public StatusForm(AgentStatusStore statusStore)
     {
         _statusStore = statusStore;
 
@@ -38,7 +37,7 @@ internal sealed partial class StatusForm : Form
         _statusStore.SnapshotChanged += OnSnapshotChanged;
     }
 
-    private void OnSnapshotChanged(object? sender, TrayAppStatusSnapshot snapshot)
+    private void OnSnapshotChanged(object? sender, AgentStatusSnapshot snapshot)
     {
         // An event can still arrive after disposal but before the FormClosed handler runs;
         // touching the control then would throw.
@@ -66,7 +65,7 @@ internal sealed partial class StatusForm : Form
         RefreshText(snapshot);
     }
 
-    private void RefreshText(TrayAppStatusSnapshot snapshot)
+    private void RefreshText(AgentStatusSnapshot snapshot)
     {
         var device = EmptyToDash(snapshot.ScannerId);
         var dataSourceName = ResolveTwainDataSourceName(snapshot);
@@ -126,7 +125,7 @@ internal sealed partial class StatusForm : Form
     /// case-insensitively) or an open failure stage exists; otherwise a single summary line is
     /// enough.
     /// </summary>
-    private static void AppendDeviceDetailsIfNeeded(StringBuilder builder, TrayAppStatusSnapshot snapshot, string twainDataSourceName)
+    private static void AppendDeviceDetailsIfNeeded(StringBuilder builder, AgentStatusSnapshot snapshot, string twainDataSourceName)
     {
         var distinctNames = new[]
             {
@@ -175,7 +174,7 @@ internal sealed partial class StatusForm : Form
     /// Priority order: configured name first, then observed names, with the probe result last. The
     /// result is trimmed, or empty if every name is blank.
     /// </summary>
-    private static string ResolveTwainDataSourceName(TrayAppStatusSnapshot snapshot)
+    private static string ResolveTwainDataSourceName(AgentStatusSnapshot snapshot)
     {
         return FirstNonEmpty(
             snapshot.PreferredDeviceName,
@@ -190,7 +189,7 @@ internal sealed partial class StatusForm : Form
     /// Returns the later of the last successful open and the last successful scan, or null when
     /// neither is set.
     /// </summary>
-    private static DateTimeOffset? ResolveLatestNormalAt(TrayAppStatusSnapshot snapshot)
+    private static DateTimeOffset? ResolveLatestNormalAt(AgentStatusSnapshot snapshot)
     {
         return new[]
             {
@@ -207,7 +206,7 @@ internal sealed partial class StatusForm : Form
     /// scanner has been used successfully, the note says so, so a failed probe isn't read as a
     /// fault.
     /// </summary>
-    private static string BuildProbeSummary(TrayAppStatusSnapshot snapshot)
+    private static string BuildProbeSummary(AgentStatusSnapshot snapshot)
     {
         if (snapshot.LastDeviceProbeAtUtc is null)
         {
