@@ -382,11 +382,9 @@ internal sealed class AppBootstrapper : IDisposable
     /// </summary>
     private IScannerAdapter CreateScannerAdapter()
     {
-        IScannerAdapter adapter = _settings.Scanner.SimulateScan
+        return _settings.Scanner.SimulateScan
             ? new StubScannerAdapter(_settings.Scanner, _logger)
             : new SolvotraTwainSdkAdapter(_settings.Scanner, _logger, _paths.TwainNativeLogsDirectory);
-
-        return adapter;
     }
     private void ThrowIfDisposed()
     {
