@@ -113,10 +113,10 @@ internal sealed class ScanSessionService
             LogSdkCall("Open", openResult, conditionCode, twainState, options);
             LogDsmOpenResult(request.JobId, openResult, conditionCode, twainState, options);
             LogScannerOpenResult(request.JobId, request.ScannerId, openResult, conditionCode, twainState, options, preOpenDataSourceResult);
-            performanceTrace.Mark("ScanSessionService", "dsm.open.end", twainState, conditionCode, _callbackBridge.TransferredPageCount, callbackFrameQueue, $"ResultCode={openResult}, DsmOpen={openResult == 0 && twainState >= 2}");
+            performanceTrace.Mark("ScanSessionService", "dsm.open.end", twainState, conditionCode, _callbackBridge.TransferredPageCount, callbackFrameQueue, $"ResultCode={openResult}, DsmOpen={openResult == (int)SolvotraTwainResultCode.Success && twainState >= (int)SolvotraTwainState.SourceManagerOpen}");
             // If Open fails, the method returns before the inner try, so CloseWithGuardAsync is
             // not called. The outer finally still ends the callback session.
-            if (openResult != 0)
+            if (openResult != (int)SolvotraTwainResultCode.Success)
             {
                 return BuildFailure(openResult, conditionCode, twainState, options.DeviceName);
             }
@@ -154,7 +154,7 @@ internal sealed class ScanSessionService
                         nameof(ScanSessionService),
                         $"Driver setup UI open end. JobId={request.JobId}, ElapsedMs={startedAt.ElapsedMilliseconds}, OperationElapsedMs={setupStopwatch.ElapsedMilliseconds}, ResultCode={setupResult}, ConditionCode={setupConditionCode}, TwainState={setupTwainState}, Device='{options.DeviceName}'.");
                     performanceTrace.Mark("ScanSessionService", "setup_ui.open.end", setupTwainState, setupConditionCode, _callbackBridge.TransferredPageCount, callbackFrameQueue, $"ResultCode={setupResult}, OperationElapsedMs={setupStopwatch.ElapsedMilliseconds}");
-                    if (setupResult != 0)
+                    if (setupResult != (int)SolvotraTwainResultCode.Success)
                     {
                         return BuildFailure(setupResult, setupConditionCode, setupTwainState, options.DeviceName);
                     }
@@ -249,11 +249,11 @@ internal sealed class ScanSessionService
                 LogSdkCall("Scan", scanResultCode, scanConditionCode, scanTwainState, options);
                 _logger.Info(
                     nameof(ScanSessionService),
-                    $"SDK scan call returned. JobId={request.JobId}, Adapter=solvotra-twain-sdk, ResultCode={scanResultCode}, ConditionCode={scanConditionCode}, TwainState={scanTwainState}, TimedOut={timedOut}, Cancelled={cancelled}, TransferDoneReceived={transferStatus.TransferDoneReceived || scanResultCode == 6}, TransferDoneCount={transferStatus.TransferDoneCount}, LastResultCode={transferStatus.LastResultCode}, CallbackBridgePages={callbackFrameStatus.BridgePageCount}, CallbackQueueFrames={callbackFrameStatus.QueueFrameCount}, CallbackPages={callbackFrameStatus.PageCount}, CallbackFramesReceived={callbackFramesReceived}, ScanCallElapsedMs={scanCallStopwatch.ElapsedMilliseconds}, ElapsedMs={startedAt.ElapsedMilliseconds}, ThreadId={Environment.CurrentManagedThreadId}.");
+                    $"SDK scan call returned. JobId={request.JobId}, Adapter=solvotra-twain-sdk, ResultCode={scanResultCode}, ConditionCode={scanConditionCode}, TwainState={scanTwainState}, TimedOut={timedOut}, Cancelled={cancelled}, TransferDoneReceived={transferStatus.TransferDoneReceived || scanResultCode == (int)SolvotraTwainResultCode.TransferDone}, TransferDoneCount={transferStatus.TransferDoneCount}, LastResultCode={transferStatus.LastResultCode}, CallbackBridgePages={callbackFrameStatus.BridgePageCount}, CallbackQueueFrames={callbackFrameStatus.QueueFrameCount}, CallbackPages={callbackFrameStatus.PageCount}, CallbackFramesReceived={callbackFramesReceived}, ScanCallElapsedMs={scanCallStopwatch.ElapsedMilliseconds}, ElapsedMs={startedAt.ElapsedMilliseconds}, ThreadId={Environment.CurrentManagedThreadId}.");
                 // This warns when Scan() returned 0 with TWAIN state 4, no TransferDone and no
                 // callback frames, which means the driver reported success without delivering
                 // anything. Execution continues, and the wait below decides the result.
-                if (scanResultCode == 0 && scanTwainState == 4 && !transferStatus.TransferDoneReceived && !callbackFramesReceived)
+                if (scanResultCode == (int)SolvotraTwainResultCode.Success && scanTwainState == (int)SolvotraTwainState.SourceEnabled && !transferStatus.TransferDoneReceived && !callbackFramesReceived)
                 {
                     _logger.Warn(
                         nameof(ScanSessionService),
@@ -266,7 +266,7 @@ internal sealed class ScanSessionService
                     scanConditionCode,
                     callbackFrameStatus.PageCount,
                     callbackFrameQueue,
-                    $"ResultCode={scanResultCode}, TimedOut={timedOut}, Cancelled={cancelled}, TransferDoneReceived={transferStatus.TransferDoneReceived || scanResultCode == 6}, TransferDoneCount={transferStatus.TransferDoneCount}, CallbackBridgePages={callbackFrameStatus.BridgePageCount}, CallbackQueueFrames={callbackFrameStatus.QueueFrameCount}, CallbackFramesReceived={callbackFramesReceived}, ScanCallElapsedMs={scanCallStopwatch.ElapsedMilliseconds}");
+                    $"ResultCode={scanResultCode}, TimedOut={timedOut}, Cancelled={cancelled}, TransferDoneReceived={transferStatus.TransferDoneReceived || scanResultCode == (int)SolvotraTwainResultCode.TransferDone}, TransferDoneCount={transferStatus.TransferDoneCount}, CallbackBridgePages={callbackFrameStatus.BridgePageCount}, CallbackQueueFrames={callbackFrameStatus.QueueFrameCount}, CallbackFramesReceived={callbackFramesReceived}, ScanCallElapsedMs={scanCallStopwatch.ElapsedMilliseconds}");
 
                 // Timeout returns a failure result. Cancellation throws, so the catch below
                 // produces the cancelled result after Close.
@@ -283,7 +283,7 @@ internal sealed class ScanSessionService
                 // Result code 6 is treated like 0. The logs above also count it as TransferDone
                 // received. Any other non-zero code is mapped to a failure before output is
                 // awaited.
-                if (scanResultCode is not 0 and not 6)
+                if (scanResultCode is not (int)SolvotraTwainResultCode.Success and not (int)SolvotraTwainResultCode.TransferDone)
                 {
                     return BuildFailure(scanResultCode, scanConditionCode, scanTwainState, options.DeviceName);
                 }
@@ -429,7 +429,7 @@ internal sealed class ScanSessionService
         {
             var selectResult = SolvotraTwainNative.SelectScanner();
             LogSdkCall("SelectScanner", selectResult, SafeGetConditionCode(), SafeGetTwainState(), options);
-            return LogDataSourceName("SelectScanner", options, selectResult == 0);
+            return LogDataSourceName("SelectScanner", options, selectResult == (int)SolvotraTwainResultCode.Success);
         }
 
         // The default source is always recorded as successful, together with whatever name the SDK
@@ -495,7 +495,7 @@ internal sealed class ScanSessionService
             // The value is read back and logged before a failure result is returned, so the log
             // shows what the device kept even when the setter was rejected.
             LogAppliedScanOption(operation.Operation, options);
-            if (resultCode != 0)
+            if (resultCode != (int)SolvotraTwainResultCode.Success)
             {
                 return BuildFailure(resultCode, conditionCode, twainState, options.DeviceName);
             }
@@ -596,7 +596,7 @@ internal sealed class ScanSessionService
                         var twainState = SafeGetTwainState();
                         // Even after settling, the wait goes on while the source reports state 5,
                         // so success is not reported while that state remains.
-                        if (twainState == 5)
+                        if (twainState == (int)SolvotraTwainState.TransferReady)
                         {
                             performanceTrace.Mark(
                                 nameof(ScanSessionService),
@@ -717,7 +717,7 @@ internal sealed class ScanSessionService
         var closeTwainState = SafeGetTwainState();
         var closeConditionCode = SafeGetConditionCode();
         var closeTransferStatus = _callbackBridge.GetTransferStatus();
-        while (closeTwainState == 5 && DateTimeOffset.UtcNow < closeReadyDeadline)
+        while (closeTwainState == (int)SolvotraTwainState.TransferReady && DateTimeOffset.UtcNow < closeReadyDeadline)
         {
             performanceTrace.Mark(
                 nameof(ScanSessionService),
@@ -738,7 +738,7 @@ internal sealed class ScanSessionService
 
         // If the source is still in state 5 after the ready wait, request StopScan and give it 500
         // ms before Close is attempted anyway.
-        if (closeTwainState == 5)
+        if (closeTwainState == (int)SolvotraTwainState.TransferReady)
         {
             _logger.Warn(nameof(ScanSessionService), "SDK close guard still sees TransferReady. StopScan will be requested before Close. " + BuildCloseDiagnosticDetail(options, closeTransferStatus, callbackFrameQueue, "Reason=close-guard-transfer-ready"));
             TryStopScan(options, "close-guard-transfer-ready", performanceTrace, callbackFrameQueue);
@@ -911,7 +911,7 @@ internal sealed class ScanSessionService
     {
         // DsmOpen requires both a zero result and a state of at least 2. The trace mark after Open
         // uses the same rule.
-        var dsmOpen = resultCode == 0 && twainState >= 2;
+        var dsmOpen = resultCode == (int)SolvotraTwainResultCode.Success && twainState >= (int)SolvotraTwainState.SourceManagerOpen;
         _logger.Info(
             nameof(ScanSessionService),
             $"SDK scan init end. JobId={jobId}, Adapter=solvotra-twain-sdk, DsmOpen={dsmOpen}, ResultCode={resultCode}, ConditionCode={conditionCode}, TwainState={twainState}, Device='{options.DeviceName}', ThreadId={Environment.CurrentManagedThreadId}, Options=[{SolvotraTwainOptionMapper.Describe(options)}].");
@@ -926,9 +926,9 @@ internal sealed class ScanSessionService
         SolvotraTwainSessionOptions options,
         PreOpenDataSourceResult preOpenDataSourceResult)
     {
-        var succeeded = resultCode == 0;
-        var dsmLoaded = twainState >= 1;
-        var dsmOpen = twainState >= 2;
+        var succeeded = resultCode == (int)SolvotraTwainResultCode.Success;
+        var dsmLoaded = twainState >= (int)SolvotraTwainState.SourceManagerLoaded;
+        var dsmOpen = twainState >= (int)SolvotraTwainState.SourceManagerOpen;
         var dataSourceRead = ReadDataSourceName();
         var actualDataSourceName = dataSourceRead.Value;
         var actualOpenedDisplayName = string.IsNullOrWhiteSpace(actualDataSourceName) ? options.DeviceName : actualDataSourceName;
@@ -938,7 +938,7 @@ internal sealed class ScanSessionService
             ? "none"
             : !preOpenDataSourceResult.Succeeded && preOpenDataSourceResult.Operation == "SetDataSourceName"
                 ? "SetDataSourceName"
-                : twainState < 2
+                : twainState < (int)SolvotraTwainState.SourceManagerOpen
                     ? "OpenDSM"
                     : "OpenDS";
         var detail = $"JobId={jobId}, ScannerId='{scannerId ?? "(default)"}', PreferredDeviceName='{_settings.PreferredDeviceName}', RequestedDataSourceName='{FormatEmpty(preOpenDataSourceResult.RequestedDataSourceName)}', RequestedDataSourceNameLength={preOpenDataSourceResult.RequestedDataSourceName.Length}, {DescribeDataSourceRead("CurrentDataSourceName", dataSourceRead)}, SetDataSourceNameOperation={preOpenDataSourceResult.Operation}, SetDataSourceNameSucceeded={preOpenDataSourceResult.Succeeded}, SelectedDeviceName='{options.DeviceName}', ActualOpenedDeviceName='{FormatEmpty(actualOpenedDisplayName)}', ActualOpenedDeviceNameLength={actualOpenedDisplayName.Length}, TwainState={twainState}, DsmLoaded={dsmLoaded}, DsmOpen={dsmOpen}, ResultCode={resultCode}, NativeErrorCode=none, ConditionCode={conditionCode}, FailureStage={failureStage}, NativeLogDirectory='{FormatEmpty(_nativeLogDirectory)}', NativeLogFilePath='{FormatEmpty(SolvotraTwainNative.ResolveLatestNativeLogFile(_nativeLogDirectory))}'.";

@@ -260,11 +260,11 @@ internal sealed class ScannerDeviceMonitor
             var actualOpenedDeviceName = afterOpenRead.Value;
             var dsmLoaded = IsDsmLoaded(twainState);
             var dsmOpen = IsDsmOpen(twainState);
-            if (openResult != 0)
+            if (openResult != (int)SolvotraTwainResultCode.Success)
             {
                 // A TWAIN state below 2 means the DSM itself never opened, so the failure is
                 // placed at OpenDSM. A state of 2 or higher places it at the data-source open.
-                var stage = twainState < 2 ? "OpenDSM" : "OpenDS";
+                var stage = twainState < (int)SolvotraTwainState.SourceManagerOpen ? "OpenDSM" : "OpenDS";
                 var failure = BuildOpenFailure(
                     stage,
                     selectedDeviceName,
@@ -465,12 +465,12 @@ internal sealed class ScannerDeviceMonitor
     /// </summary>
     private static bool IsDsmLoaded(int twainState)
     {
-        return twainState >= 1;
+        return twainState >= (int)SolvotraTwainState.SourceManagerLoaded;
     }
 
     private static bool IsDsmOpen(int twainState)
     {
-        return twainState >= 2;
+        return twainState >= (int)SolvotraTwainState.SourceManagerOpen;
     }
 
     /// <summary>

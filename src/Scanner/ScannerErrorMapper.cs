@@ -14,7 +14,7 @@ internal static class ScannerErrorMapper
         string deviceName)
     {
         // A result code of 3 is treated as a cancel, and that check wins over any condition code.
-        if (resultCode == 3)
+        if (resultCode == (int)SolvotraTwainResultCode.Cancel)
         {
             return ("scanner.scan_cancelled", $"스캐너 '{deviceName}'에서 스캔이 취소되었습니다.");
         }
@@ -29,7 +29,7 @@ internal static class ScannerErrorMapper
             24 => ("scanner.interlock", $"스캐너 '{deviceName}' 덮개가 열려 있습니다."),
             11 or 15 => ("scanner.sequence_error", "스캐너 동작 순서에 문제가 발생했습니다. 다시 시도해 주세요."),
             23 => ("scanner.device_unavailable", $"스캐너 '{deviceName}' 연결 상태를 확인해 주세요."),
-            _ when resultCode == 6 => ("scanner.scan_failed", $"스캐너 '{deviceName}'에서 파일 저장을 완료하지 못했습니다."),
+            _ when resultCode == (int)SolvotraTwainResultCode.TransferDone => ("scanner.scan_failed", $"스캐너 '{deviceName}'에서 파일 저장을 완료하지 못했습니다."),
             _ => ("scanner.scan_failed", $"스캐너 '{deviceName}'에서 스캔에 실패했습니다.")
         };
     }
@@ -47,10 +47,10 @@ internal static class ScannerErrorMapper
         // progress.
         return twainState switch
         {
-            0 => DeviceState.NOT_DETECTED,
-            1 or 2 => DeviceState.DETECTING,
-            3 or 4 => DeviceState.READY,
-            >= 5 => DeviceState.BUSY,
+            (int)SolvotraTwainState.PreSession => DeviceState.NOT_DETECTED,
+            (int)SolvotraTwainState.SourceManagerLoaded or (int)SolvotraTwainState.SourceManagerOpen => DeviceState.DETECTING,
+            (int)SolvotraTwainState.SourceOpen or (int)SolvotraTwainState.SourceEnabled => DeviceState.READY,
+            >= (int)SolvotraTwainState.TransferReady => DeviceState.BUSY,
             _ => DeviceState.UNKNOWN
         };
     }

@@ -298,7 +298,7 @@ internal sealed class SolvotraTwainCallbackBridge
         var now = DateTimeOffset.UtcNow;
         // Only result code 6 is counted as transfer done; each such callback increments
         // TransferDoneCount, so a driver that reports it twice shows a count of 2.
-        var isTransferDone = resultCode == 6;
+        var isTransferDone = resultCode == (int)SolvotraTwainResultCode.TransferDone;
         CallbackSession? session;
         int callbackPageCount;
         int twainState;
