@@ -537,7 +537,6 @@ internal sealed class ScanSessionService
         // empty, and only the callback path or the deadline can end the loop.
         var candidates = new[] { options.OutputFilePath }
             .Where(path => !string.IsNullOrWhiteSpace(path))
-            .Cast<string>()
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToArray();
 
