@@ -260,7 +260,7 @@ internal sealed class RawDibFrameUploadWorker
             // 292 is seen by the very next frame.
             if (summary.AuthFailed)
             {
-                Result<ScanWorkflowOutcome> authBlockedResult = await _uploadCoordinator.RegisterPermanentFailureAsync(
+                uploadResult = await _uploadCoordinator.RegisterPermanentFailureAsync(
                     localDocument,
                     "upload.auth_failed",
                     "인증 실패가 감지되어 남은 페이지 업로드 요청을 중단했습니다. 설정에서 Agent API Key를 다시 저장해 주세요.",
@@ -274,8 +274,6 @@ internal sealed class RawDibFrameUploadWorker
                 _logger.Warn(
                     "RawDibFrameUploadWorker",
                     $"Page upload skipped because previous page detected auth failure. ScanSessionId={frame.ScanSessionId}, JobId={frame.JobId}, PageNo={frame.PageNo}, LocalDocumentId={localDocumentId}, PendingStoreUsed=True, ErrorCode=upload.auth_failed, FailFast=True.");
-
-                uploadResult = authBlockedResult;
             }
             else
             {
