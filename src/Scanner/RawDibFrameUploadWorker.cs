@@ -144,7 +144,7 @@ internal sealed class RawDibFrameUploadWorker
         {
             frameProcessingStopwatch = Stopwatch.StartNew();
 
-            // The file extension follows the requested output format. The writer at 159 gets the
+            // The file extension follows the requested output format. The writer below gets the
             // same format, so the name and the contents agree.
             string imageExtension = DibImageFileWriter.ResolvePageImageExtension(scanRequest.FileFormat);
             string filePath = _scannedFileStore.CreateWorkingFilePath(frame.JobId, imageExtension);
@@ -256,8 +256,8 @@ internal sealed class RawDibFrameUploadWorker
             // Once an earlier page reports an auth failure, later pages are never sent over HTTP.
             // Each is handed to RegisterPermanentFailureAsync with the auth error code, so it
             // stays stored for a later retry instead of producing another rejected request per
-            // page. This relies on pages being handled strictly one at a time, so the flag set at
-            // 292 is seen by the very next frame.
+            // page. This relies on pages being handled strictly one at a time, so the flag set
+            // below is seen by the very next frame.
             if (summary.AuthFailed)
             {
                 uploadResult = await _uploadCoordinator.RegisterPermanentFailureAsync(
