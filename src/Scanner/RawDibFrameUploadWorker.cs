@@ -144,7 +144,7 @@ internal sealed class RawDibFrameUploadWorker
         {
             frameProcessingStopwatch = Stopwatch.StartNew();
 
-            // The file extension follows the requested output format. The writer at 159 gets the
+            // The file extension follows the requested output format. The writer below gets the
             // same format, so the name and the contents agree.
             string imageExtension = DibImageFileWriter.ResolvePageImageExtension(scanRequest.FileFormat);
             string filePath = _scannedFileStore.CreateWorkingFilePath(frame.JobId, imageExtension);
@@ -256,11 +256,11 @@ internal sealed class RawDibFrameUploadWorker
             // Once an earlier page reports an auth failure, later pages are never sent over HTTP.
             // Each is handed to RegisterPermanentFailureAsync with the auth error code, so it
             // stays stored for a later retry instead of producing another rejected request per
-            // page. This relies on pages being handled strictly one at a time, so the flag set at
-            // 292 is seen by the very next frame.
+            // page. This relies on pages being handled strictly one at a time, so the flag set
+            // below is seen by the very next frame.
             if (summary.AuthFailed)
             {
-                Result<ScanWorkflowOutcome> authBlockedResult = await _uploadCoordinator.RegisterPermanentFailureAsync(
+                uploadResult = await _uploadCoordinator.RegisterPermanentFailureAsync(
                     localDocument,
                     "upload.auth_failed",
                     "인증 실패가 감지되어 남은 페이지 업로드 요청을 중단했습니다. 설정에서 Agent API Key를 다시 저장해 주세요.",
@@ -274,8 +274,6 @@ internal sealed class RawDibFrameUploadWorker
                 _logger.Warn(
                     "RawDibFrameUploadWorker",
                     $"Page upload skipped because previous page detected auth failure. ScanSessionId={frame.ScanSessionId}, JobId={frame.JobId}, PageNo={frame.PageNo}, LocalDocumentId={localDocumentId}, PendingStoreUsed=True, ErrorCode=upload.auth_failed, FailFast=True.");
-
-                uploadResult = authBlockedResult;
             }
             else
             {
