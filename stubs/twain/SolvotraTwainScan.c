@@ -6,7 +6,7 @@
  * variable SCANNER_STUB_FEEDER_DIR. Each .bmp file there, in name order, is one sheet; it is
  * delivered as a packed DIB (the file without its 14-byte BITMAPFILEHEADER) through the
  * image-data callback, followed by result code 6 (TransferDone) through the result-code callback,
- * with the TWAIN states (0..6, as in NativeTwainProtocolTypes.cs) reported through the
+ * with the TWAIN states (0..6, as in SolvotraTwainState) reported through the
  * state-event callback. No folder: Open fails as an offline device (condition 23). No sheets:
  * Scan fails with no media (condition 29). StopScan stops the feeder between sheets. With the
  * feeder disabled only the first sheet is scanned, as from a flatbed. Sheets are passed on as they
